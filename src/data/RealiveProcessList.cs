@@ -1,0 +1,298 @@
+using System;
+using System.Diagnostics;
+using System.Collections.Generic;
+using DalvoDex.overlay.message;
+using DalvoDex.overlay.utils;
+using DalvoDex.overlay.core;
+using DalvoDex.overlay.lib.data;
+using System.Windows.Forms;
+
+namespace DalvoDex.overlay.data 
+{
+	/// <summary>
+	/// Owns every running session; ports are handed out in increasing order from the configured
+	/// start port.
+	/// </summary>
+	public class RealiveProcessList
+	{
+		public List<RealiveProcessInfo> processList { get; set; }
+
+		private const string REALIVE_ENGINE = "tcoverlay_engine.exe";
+		private const string HISTORY_ENGINE = "recordplay_engine.exe";
+		private const string SERVICE_NAME_BASE = "realiveservice";
+		private int maxTcpPort;
+		private IniFileInfo iniFileInfo;
+
+		public RealiveProcessList(IniFileInfo iniFileInfo)
+		{
+			processList = new List<RealiveProcessInfo>();
+			this.iniFileInfo = iniFileInfo;
+			maxTcpPort = iniFileInfo.startRealivePort;
+		}
+
+		/// <summary>
+		/// The record is added to the list before any step that can fail, so a failed start leaves
+		/// it listed.
+		/// </summary>
+		public RealiveProcessInfo startRealiveProcess(RealiveHistory realiveHistory) 
+		{
+			RealiveProcessInfo realiveProcessInfo = new RealiveProcessInfo(realiveHistory);
+			realiveProcessInfo.procType = RealiveProcessTypeEnum.realive;
+			processList.Add(realiveProcessInfo);
+
+			realiveProcessInfo.realiveDataWorker = RealiveDataWorker.CreateWorker(realiveProcessInfo);
+
+			if (!realiveProcessInfo.realiveDataWorker.before())
+			{
+				return null;
+			}
+
+			// Only this run mode launches an engine process; other modes rely on the data worker
+			// alone.
+			if (realiveHistory.realiveInfo.realiveRunMode == RealiveRunMode.CaptureBMPOnly)
+			{
+				Process p = new Process();
+				string cmd = TenUtils.getStartupPath() + @"\" + REALIVE_ENGINE;
+				
+				// The engine is told its own port and the main port to report back to.
+				string arg = maxTcpPort + " " + iniFileInfo.mainTcpPort;
+				// The port is taken before launch, so a failed launch still uses up that number.
+				realiveProcessInfo.tcpPort = maxTcpPort++;
+
+				p = TransUtils.GetApplicationProcess(cmd, arg);
+				if (p == null) return null;
+
+				realiveProcessInfo.realiveProcess = p;
+			}
+
+			realiveProcessInfo.runStatus = RealiveRunStatus.start;
+
+			realiveProcessInfo.realiveDataWorker.doStart();
+
+			return realiveProcessInfo;
+		}
+
+		public RealiveProcessInfo startHistoryProcess(RealiveHistory realiveHistory) 
+		{
+			RealiveProcessInfo realiveProcessInfo = new RealiveProcessInfo(realiveHistory);
+			realiveProcessInfo.procType = RealiveProcessTypeEnum.history;
+			processList.Add(realiveProcessInfo);
+
+			Process p = new Process();
+			string cmd = TenUtils.getStartupPath() + @"\" + HISTORY_ENGINE;
+			// History playback always launches its engine and always takes the next port.
+			int onewPort = maxTcpPort++;
+			string arg = onewPort + " " + iniFileInfo.mainTcpPort;
+
+			// Status is set to start before the launch is known to succeed.
+			realiveProcessInfo.runStatus = RealiveRunStatus.start;
+			realiveProcessInfo.tcpPort = onewPort;
+
+			p = TransUtils.GetApplicationProcess(cmd, arg);
+			if (p == null) return null;
+
+			realiveProcessInfo.realiveProcess = p;
+
+			return realiveProcessInfo;
+		}
+
+		/// <summary>
+		/// Matches by reference, so only the exact history object given at start is found.
+		/// </summary>
+		public RealiveProcessInfo getRealiveProcessInfo(RealiveHistory realiveHistory)
+		{
+			RealiveProcessInfo retrealiveProcessInfo = null;
+
+			foreach (RealiveProcessInfo realiveProcessInfo in processList)
+			{
+				if (realiveProcessInfo.realiveHistory == realiveHistory)
+				{
+					retrealiveProcessInfo = realiveProcessInfo;
+					break;
+				}
+			}
+
+			return retrealiveProcessInfo;
+		}
+
+		/// <summary>
+		/// Matches by session Id; entries with a null Id never match.
+		/// </summary>
+		public RealiveProcessInfo getRealiveProcessInfo(RealiveInfo realiveInfo)
+		{
+			RealiveProcessInfo retrealiveProcessInfo = null;
+
+			foreach (RealiveProcessInfo realiveProcessInfo in processList)
+			{
+				if (realiveProcessInfo.realiveHistory.realiveInfo.Id != null &&
+					realiveProcessInfo.realiveHistory.realiveInfo.Id.Equals(realiveInfo.Id))
+				{
+					retrealiveProcessInfo = realiveProcessInfo;
+					break;
+				}
+			}
+
+			return retrealiveProcessInfo;
+		}
+
+		public RealiveProcessInfo getRealiveProcessInfo(int tcpPort)
+		{
+			RealiveProcessInfo retrealiveProcessInfo = null;
+
+			foreach (RealiveProcessInfo realiveProcessInfo in processList)
+			{
+				if (realiveProcessInfo.tcpPort == tcpPort)
+				{
+					retrealiveProcessInfo = realiveProcessInfo;
+					break;
+				}
+			}
+
+			return retrealiveProcessInfo;
+		}
+
+		/// <summary>
+		/// Closes the locked-on application and removes this session's entry; with no application
+		/// or process, only the entry is removed.
+		/// </summary>
+		public void closeRealiveProcess(RealiveHistory realiveHistory)
+		{
+			if (realiveHistory.realiveInfo.appInfo == null)
+			{
+				removeProcess(realiveHistory);
+				return;
+			}
+
+			if (realiveHistory.realiveInfo.appInfo.lockOnInfo == null ||
+				realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess == null)
+			{
+				removeProcess(realiveHistory);
+				return;
+			}
+
+			RealiveProcessInfo findRealiveProcessInfo = null;
+			bool bMainWindowClose = false;
+			// Another session locked on to the same process means the shared window must stay
+			// open.
+			foreach (RealiveProcessInfo realiveProcessInfo in processList)
+			{
+				if (!realiveProcessInfo.realiveHistory.historyId.Equals(realiveHistory.historyId))
+                {
+					LockOnInfo lockOnInfo = realiveProcessInfo.realiveHistory.realiveInfo.appInfo.lockOnInfo;
+                    if (lockOnInfo != null && lockOnInfo.LockOnProcess != null)
+                    {
+						if (realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.Id == lockOnInfo.LockOnProcess.Id)
+                        {
+							bMainWindowClose = true;
+                        }
+                    }
+                }
+				else
+				{
+					findRealiveProcessInfo = realiveProcessInfo;
+				}
+			}
+
+			if (realiveHistory.realiveInfo.appInfo.lockOnInfo != null)
+			{
+				if (realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess != null)
+				{
+					// Errors while closing the external process are ignored so the entry is still
+					// removed.
+					try
+					{
+						if (!bMainWindowClose)
+						{
+							realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.CloseMainWindow();
+						}
+						realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.Close();
+						realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.Dispose();
+						realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess = null;
+					}
+					catch { }
+				}
+			}
+			if (findRealiveProcessInfo != null)
+			{
+				if (findRealiveProcessInfo.realiveDataWorker != null)
+				{
+					findRealiveProcessInfo.realiveDataWorker.doEnd();
+				}
+				processList.Remove(findRealiveProcessInfo);
+			}
+		}
+
+		/// <summary>
+		/// Sends an end message to each live session, then waits until every session has left the
+		/// list.
+		/// </summary>
+		public void allEnd()
+		{
+			for (int i = 0; i < processList.Count; i++)
+			{
+				RealiveProcessInfo realiveProcessInfo = processList[i];
+				// Already exited helpers are dropped straight away; the index is stepped back
+				// because the list shrank.
+				if (realiveProcessInfo.realiveProcess.HasExited)
+				{
+					processList.Remove(realiveProcessInfo);
+					if (realiveProcessInfo.realiveDataWorker != null)
+					{
+						realiveProcessInfo.realiveDataWorker.doEnd();
+					}
+					i--;
+					continue;
+				}
+
+				RealiveEndMessage realiveEndMessage = new RealiveEndMessage();
+				realiveEndMessage.sendTcp(realiveProcessInfo.tcpPort);
+			}
+
+			DateTime now = System.DateTime.Now;
+			// Allows 5 seconds plus 5 per remaining session; three sessions give 20 seconds before
+			// forced kills.
+			int wcount = 5 + (processList.Count * 5);
+			while (processList.Count > 0)
+			{
+				DateTime stime = System.DateTime.Now;
+				TimeSpan gap = stime - now;
+				if (gap.TotalSeconds >= wcount)
+				{
+					for (int i = 0; i < processList.Count; i++)
+					{
+						RealiveProcessInfo realiveProcessInfo = processList[i];
+						realiveProcessInfo.realiveProcess.Kill();
+						closeRealiveProcess(realiveProcessInfo.realiveHistory);
+					}
+				}
+				// Keeps the UI thread pumping so end handling can remove entries while this loop
+				// waits.
+				Application.DoEvents();
+			}
+		}
+
+		public void sendOptionInfo(OptionInfo optionInfo)
+		{
+			foreach (RealiveProcessInfo realiveProcessInfo in processList)
+			{
+				OptionModifyMessage optionModifyMessage = new OptionModifyMessage();
+				optionModifyMessage.optionInfo = optionInfo;
+				optionModifyMessage.sendTcp(realiveProcessInfo.tcpPort);
+			}
+		}
+
+		private void removeProcess(RealiveHistory realiveHistory)
+		{
+			RealiveProcessInfo realiveProcessInfo = getRealiveProcessInfo(realiveHistory);
+			if (realiveProcessInfo != null)
+			{
+				if (realiveProcessInfo.realiveDataWorker != null)
+				{
+					realiveProcessInfo.realiveDataWorker.doEnd();
+				}
+				realiveProcessInfo.runStatus = RealiveRunStatus.none;
+				processList.Remove(realiveProcessInfo);
+			}
+		}
+	}
+}
