@@ -146,10 +146,10 @@ namespace DalvoDex.overlay
             upNormal.Value = optionInfo.normalSize;
             cmbLargeFont.Text = optionInfo.largeFont;
             upLarge.Value = optionInfo.largeSize;
-            upCommentSpeed.Value = optionInfo.commentSpeed;
+            upCommentSpeed.Value = (decimal)optionInfo.commentSpeed;
             cmbColor.Text = optionInfo.commentColor;
             chkCommentShadow.Checked = optionInfo.commentShadow;
-            numUpDownTime.Value = optionInfo.upDownViewTime;
+            numUpDownTime.Value = (decimal)optionInfo.upDownViewTime;
 
             // 実況設定
             chkEndDate.Checked = realiveHistory.realiveInfo.scheduleInfo.once.isEndDate;
@@ -361,10 +361,10 @@ namespace DalvoDex.overlay
             optionInfo.normalSize = upNormal.Value;
             optionInfo.largeFont = cmbLargeFont.Text;
             optionInfo.largeSize = upLarge.Value;
-            optionInfo.commentSpeed = upCommentSpeed.Value;
+            optionInfo.commentSpeed = (double)upCommentSpeed.Value;
             optionInfo.commentColor = cmbColor.Text;
             optionInfo.commentShadow = chkCommentShadow.Checked;
-            optionInfo.upDownViewTime = numUpDownTime.Value;
+            optionInfo.upDownViewTime = (double)numUpDownTime.Value;
 
             // 実況設定
             Quarivex.lib.lib2ch.Board2chType board_type;

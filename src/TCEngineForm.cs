@@ -16,3 +16,196 @@ namespace DalvoDex.overlay
         first = 0 , current = 1 , next = 2
     }
 }
+
+namespace DalvoDex.overlay
+{
+    using System;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.Windows.Forms;
+    using DalvoDex.overlay.core;
+    using DalvoDex.overlay.data;
+    using DalvoDex.overlay.lib.data;
+    using DalvoDex.overlay.message;
+    using DalvoDex.share.advertise;
+
+    /// <summary>
+    /// The engine's small control box: it listens on its own port, tells the controller on the
+    /// main port that it is up, and runs one session's overlay from the messages it gets.
+    /// </summary>
+    public class TCEngineForm : Form
+    {
+        private int tcpPort;
+        private int mainTcpPort;
+        private RealiveMessageWorker messageWorker;
+        private RealiveHistory realiveHistory;
+        private TransForm transForm;
+        private RealiveViewWorker viewWorker;
+        private Label lblStatus;
+        private bool ended;
+        private AdsenseWorker adsenseWorker;
+        private TCAdsenseControl adsControl;
+
+        public TCEngineForm(int tcpPort, int mainTcpPort)
+        {
+            this.tcpPort = tcpPort;
+            this.mainTcpPort = mainTcpPort;
+
+            Text = "tcoverlay engine " + tcpPort;
+            ClientSize = new Size(308, 140);
+            FormBorderStyle = FormBorderStyle.FixedToolWindow;
+            lblStatus = new Label { Location = new Point(8, 8), Size = new Size(284, 20), Text = "開始待ち" };
+            Button btnList = new Button { Location = new Point(8, 40), Size = new Size(136, 28), Text = "コメント一覧" };
+            Button btnPosition = new Button { Location = new Point(152, 40), Size = new Size(140, 28), Text = "位置調整" };
+            btnList.Click += btnList_Click;
+            btnPosition.Click += btnPosition_Click;
+            Controls.AddRange(new Control[] { lblStatus, btnList, btnPosition });
+
+            adsenseWorker = new AdsenseWorker();
+            adsenseWorker.initOverlay();
+            adsenseWorker.init();
+            adsControl = new TCAdsenseControl();
+            adsControl.adsenseWorker = adsenseWorker;
+            adsControl.Location = new Point(0, 76);
+            Controls.Add(adsControl);
+            adsControl.init();
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            messageWorker = new RealiveMessageWorker(this, tcpPort);
+            messageWorker.onRealiveStart = onRealiveStart;
+            messageWorker.onReceiveComment = onReceiveComment;
+            messageWorker.onOptionModify = onOptionModify;
+            messageWorker.onRealiveModify = onRealiveModify;
+            messageWorker.onNextThreadRequest = onNextThreadRequest;
+            messageWorker.onPostCommentResponse = onPostCommentResponse;
+            messageWorker.onRealiveEnd = onRealiveEnd;
+            messageWorker.doStart();
+
+            RealiveAppRequestMessage message = new RealiveAppRequestMessage();
+            message.tcpPort = tcpPort;
+            message.sendTcp(mainTcpPort);
+        }
+
+        private void onRealiveStart(RealiveStartMessage message)
+        {
+            realiveHistory = message.realiveHistory;
+            RealiveInfo realiveInfo = realiveHistory.realiveInfo;
+            realiveInfo.realiveHistory = realiveHistory;
+            LockOnInfo lockOnInfo = new LockOnInfo();
+            try
+            {
+                lockOnInfo.LockOnProcess = Process.GetProcessById(message.appProcessId);
+            }
+            catch (ArgumentException)
+            {
+            }
+            lockOnInfo.Handle = message.appMainWindowHandle;
+            realiveInfo.appInfo.lockOnInfo = lockOnInfo;
+            lblStatus.Text = realiveInfo.RealiveName;
+
+            transForm = new TransForm();
+            viewWorker = RealiveViewWorker.CreateWorker(realiveHistory, transForm, message.iniFileInfo);
+            viewWorker.tcpPort = message.tcpPort;
+            viewWorker.adsenseWorker = adsenseWorker;
+            viewWorker.init();
+            if (!viewWorker.before())
+            {
+                RealiveErrorMessage errorMessage = new RealiveErrorMessage();
+                errorMessage.tcpPort = tcpPort;
+                errorMessage.message = realiveInfo.RealiveName;
+                errorMessage.sendTcp(mainTcpPort);
+                ended = true;
+                Close();
+                return;
+            }
+            viewWorker.doStart();
+        }
+
+        private void onReceiveComment(ReceiveCommentMessage message)
+        {
+            if (viewWorker != null) viewWorker.addComment(message);
+        }
+
+        private void onOptionModify(OptionModifyMessage message)
+        {
+            if (viewWorker == null) return;
+            realiveHistory.optionInfo = message.optionInfo;
+            viewWorker.optionInfo = message.optionInfo;
+            transForm.Invalidate();
+        }
+
+        private void onRealiveModify(RealiveModifyMessage message)
+        {
+            if (viewWorker == null) return;
+            realiveHistory.ngList = message.ngList;
+            viewWorker.NGReset();
+        }
+
+        private void onNextThreadRequest(NichNextThreadRequestMessage message)
+        {
+            NichViewWorker nichViewWorker = viewWorker as NichViewWorker;
+            if (nichViewWorker == null || nichViewWorker.selectMode) return;
+            nichViewWorker.selectMode = true;
+            new NextThreadDlg(this, realiveHistory.realiveInfo, nichViewWorker, ThreadSelectMode.next).Show();
+        }
+
+        private void onPostCommentResponse(PostCommentResponseMessage message)
+        {
+            lblStatus.Text = message.responseCode == 0 ? "書き込みました。" : message.message;
+        }
+
+        private void onRealiveEnd(RealiveEndMessage message)
+        {
+            Close();
+        }
+
+        private void btnList_Click(object sender, EventArgs e)
+        {
+            if (viewWorker == null) return;
+            if (viewWorker.commentListBox == null)
+            {
+                CommentListBox commentListBox = new CommentListBox(realiveHistory.optionInfo, realiveHistory);
+                commentListBox.onNGSet = ngInfo =>
+                {
+                    RealiveModifyMessage message = new RealiveModifyMessage();
+                    message.tcpPort = tcpPort;
+                    message.ngList = realiveHistory.ngList;
+                    message.sendTcp(mainTcpPort);
+                    viewWorker.NGReset();
+                };
+                viewWorker.commentListBox = commentListBox;
+            }
+            viewWorker.commentListBox.Show();
+        }
+
+        private void btnPosition_Click(object sender, EventArgs e)
+        {
+            if (transForm == null) return;
+            transForm.mode = transForm.mode == TransFormMode.PositionMode ? TransFormMode.RealiveMode : TransFormMode.PositionMode;
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (viewWorker != null) viewWorker.doEnd();
+            adsControl.close();
+            adsenseWorker.end();
+            if (!ended)
+            {
+                RealiveEndMessage message = new RealiveEndMessage();
+                message.tcpPort = tcpPort;
+                try
+                {
+                    message.sendTcp(mainTcpPort);
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                }
+            }
+            base.OnFormClosing(e);
+            Environment.Exit(0);
+        }
+    }
+}

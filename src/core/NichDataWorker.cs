@@ -4,7 +4,6 @@ using System.Threading;
 using Quarivex.lib.lib2ch;
 using DalvoDex.overlay.core.log;
 using DalvoDex.overlay.utils;
-using DalvoDex.overlay.core.worker;
 using DalvoDex.overlay.data;
 using DalvoDex.overlay.message;
 

@@ -574,18 +574,15 @@ namespace DalvoDex.overlay.core
                         // liveMedia.boardType.
                         switch (optionInfo.option2ch(realiveInfo.liveMedia.boardInfo.boardType).autoThreadSelectMode)
                         {
-                            // NEW_CREATE_SELECT keeps the earliest createDate and
-                            // MIDDLE_CREATE_SELECT keeps the latest, the reverse of what the names
-                            // might suggest.
                             case AutoThreadSelectMode.NEW_CREATE_SELECT:
-                                if (selectThread.createDate > info.createDate)
+                                if (selectThread.createDate < info.createDate)
                                 {
                                     selectThread = info;
                                 }
 
                                 break;
                             case AutoThreadSelectMode.MIDDLE_CREATE_SELECT:
-                                if (selectThread.createDate < info.createDate)
+                                if (selectThread.createDate > info.createDate)
                                 {
                                     selectThread = info;
                                 }

@@ -4,7 +4,6 @@ using System.Linq;
 
 using DalvoDex.overlay.data;
 using DalvoDex.overlay.utils;
-using DalvoDex.overlay.penalty;
 
 using DalvoDex.overlay.core.log;
 using DalvoDex.overlay.NicoLiveAPI;

@@ -82,13 +82,13 @@ namespace DalvoDex.overlay.core
 		/// </summary>
 		public static RealiveViewWorker CreateWorker( RealiveHistory realiveHistory, TransForm transForm, IniFileInfo iniFileInfo )
 		{
-			if ( realiveHistory.realiveInfo.liveMedia.media == LiveMediaEnum.NicoLive ) {
+			if ( realiveHistory.realiveInfo.liveMedia.media == LiveMediaEnum.NichanNamakakiko ) {
 				return new NichViewWorker( realiveHistory, transForm, iniFileInfo );
 			}//if
 			else if ( realiveHistory.realiveInfo.liveMedia.media == LiveMediaEnum.Twitter ) {
 				return new TwitterViewWorker( realiveHistory, transForm, iniFileInfo );
 			}//else if
-			else if ( realiveHistory.realiveInfo.liveMedia.media == LiveMediaEnum.NikoLive ) {
+			else if ( realiveHistory.realiveInfo.liveMedia.media == LiveMediaEnum.NicoLive ) {
 				return new NicoLiveViewWorker( realiveHistory, transForm, iniFileInfo );
 			}//else if
 			

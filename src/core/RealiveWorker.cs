@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Quarivex.lib.log;
 using DalvoDex.overlay.data;
-using DalvoDex.overlay.logic;
 using DalvoDex.overlay.utils;
 using System.Windows.Forms;
 using System.Drawing;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DalvoDex.overlay.data;
 using System.Threading;
-using DalvoDex.overlay.stub;
 using System.Windows.Forms;
 using DalvoDex.overlay.utils;
 using Quarivex.lib.twitter;
@@ -12,7 +11,6 @@ using System.Collections;
 using DalvoDex.overlay.message;
 using DalvoDex.overlay.core.log;
 using DalvoDex.share.advertise;
-using DalvoDex.overlay.logic;
 
 namespace DalvoDex.overlay.core {
     /// <summary>

@@ -6,7 +6,6 @@ using DalvoDex.overlay.utils;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 
-using TCData;
 
 using System.Net.Sockets;
 
@@ -20,7 +19,6 @@ using System.Resources;
 using System.Drawing.Imaging;
 using System.Runtime.Serialization.Json;
 
-using TCLib;
 
 namespace DalvoDex.overlay.data
 {

@@ -6,6 +6,7 @@ using DalvoDex.overlay.utils;
 using DalvoDex.overlay.core;
 using DalvoDex.overlay.lib.data;
 using System.Windows.Forms;
+using DalvoDex.share.advertise;
 
 namespace DalvoDex.overlay.data 
 {
@@ -22,6 +23,8 @@ namespace DalvoDex.overlay.data
 		private const string SERVICE_NAME_BASE = "realiveservice";
 		private int maxTcpPort;
 		private IniFileInfo iniFileInfo;
+
+		public AdsenseWorker adsenseWorker { get; set; }
 
 		public RealiveProcessList(IniFileInfo iniFileInfo)
 		{
@@ -41,6 +44,7 @@ namespace DalvoDex.overlay.data
 			processList.Add(realiveProcessInfo);
 
 			realiveProcessInfo.realiveDataWorker = RealiveDataWorker.CreateWorker(realiveProcessInfo);
+			realiveProcessInfo.realiveDataWorker.adsenseWorker = adsenseWorker;
 
 			if (!realiveProcessInfo.realiveDataWorker.before())
 			{

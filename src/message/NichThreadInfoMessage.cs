@@ -1,0 +1,18 @@
+using System;
+using Quarivex.lib.lib2ch;
+
+namespace DalvoDex.overlay.message
+{
+	[Serializable]
+	public class NichThreadInfoMessage : RealiveMessage
+	{
+		public int tcpPort { get; set; }
+
+		public ThreadInfo threadInfo { get; set; }
+
+		public NichThreadInfoMessage()
+		{
+			this.orderType = RealiveMessageEnum.CurrentThreadChange;
+		}
+	}
+}

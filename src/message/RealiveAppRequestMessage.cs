@@ -1,0 +1,15 @@
+using System;
+
+namespace DalvoDex.overlay.message
+{
+	[Serializable]
+	public class RealiveAppRequestMessage : RealiveMessage
+	{
+		public int tcpPort { get; set; }
+
+		public RealiveAppRequestMessage()
+		{
+			this.orderType = RealiveMessageEnum.AppRequest;
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using System;
+using Quarivex.lib.twitter;
+
+namespace DalvoDex.overlay.message
+{
+	[Serializable]
+	public class TwitterSearchResultSendMessage : RealiveMessage
+	{
+		public TwitterStatusResult statusResult { get; set; }
+
+		public TwitterSearchResultSendMessage()
+		{
+			this.orderType = RealiveMessageEnum.TwitterSearchResultSend;
+		}
+	}
+}
