@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using System.Web;
 using DalvoDex.overlay;
 using Quarivex.lib.lib2ch;
 
@@ -20,7 +19,7 @@ namespace DalvoDex.overlay.data
 		{
 			this.articleInfo = articleInfo;
 
-			comment = toPlainText( articleInfo.message );
+			comment = articleInfo.message ?? "";
 			Text = Regex.Replace( comment, @"\s+", " " ).Trim();
 			command = articleInfo.mail ?? "";
 			commentNo = articleInfo.no;
@@ -48,19 +47,6 @@ namespace DalvoDex.overlay.data
 				}
 			}
 			return false;
-		}
-
-		/// <summary>
-		/// A dat body ("line1 &lt;br&gt; line2", anchors, entities) as plain text with newlines.
-		/// </summary>
-		private static string toPlainText( string message )
-		{
-			if ( message == null ) {
-				return "";
-			}
-			string s = Regex.Replace( message, @"\s*<br>\s*", "\n", RegexOptions.IgnoreCase );
-			s = Regex.Replace( s, "<[^>]*>", "" );
-			return HttpUtility.HtmlDecode( s ).Trim();
 		}
 	}
 }

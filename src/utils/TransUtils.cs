@@ -72,7 +72,7 @@ namespace DalvoDex.overlay.utils
 		private static bool getLockOnRect( ApplicationInfo appInfo, out WinApiUtil.WinApiRect rect )
 		{
 			rect = new WinApiUtil.WinApiRect();
-			if ( appInfo == null || appInfo.lockOnInfo == null || appInfo.lockOnInfo.Handle == IntPtr.Zero ) {
+			if ( appInfo == null || appInfo.lockOnInfo == null ) {
 				return false;
 			}
 			if ( WinApiUtil.IsIconic( appInfo.lockOnInfo.Handle ) ) {

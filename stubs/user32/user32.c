@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' user32 (GetWindowRect, IsIconic), for running the overlay under Mono.
- * A desktop with one window: every non-null handle is that window. Its state is read at each
+ * A desktop with one window: every handle is that window. Its state is read at each
  * call from the text file named by the environment variable TCOVERLAY_DESKTOP, one line:
  *     left top right bottom minimized(0/1)
  * With no variable or no readable file the window is at 0 0 640 480, not minimized.
@@ -32,7 +32,7 @@ static void read_desktop(RECT *r, int *minimized)
 int GetWindowRect(void *hwnd, RECT *rect)
 {
 	int minimized;
-	if (hwnd == NULL || rect == NULL)
+	if (rect == NULL)
 		return 0;
 	read_desktop(rect, &minimized);
 	return 1;
@@ -42,8 +42,6 @@ int IsIconic(void *hwnd)
 {
 	RECT r;
 	int minimized;
-	if (hwnd == NULL)
-		return 0;
 	read_desktop(&r, &minimized);
 	return minimized;
 }
