@@ -16,7 +16,7 @@ curl -s -o /dev/null -H "Content-Type: application/x-www-form-urlencoded; charse
 
 cp examples/tcoverlay.ini examples/option.xml bin/
 # The stand-in desktop's one window: left top right bottom minimized.
-echo "0 0 640 360 0" > /tmp/tcoverlay-example/desktop.txt
+echo "0 220 1024 760 0" > /tmp/tcoverlay-example/desktop.txt
 export TCOVERLAY_DESKTOP=/tmp/tcoverlay-example/desktop.txt
 export MONO_IOMAP=all http_proxy=http://127.0.0.1:18084 no_proxy=127.0.0.1,localhost
 

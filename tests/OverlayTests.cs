@@ -40,7 +40,7 @@ namespace DalvoDex.overlay.Tests
 		[InlineData( "sage", CommentViewMode.Scroll )]
 		public void NichMailGivesPlace( string mail, CommentViewMode expected )
 		{
-			NichComment comment = new NichComment( new ArticleInfo { no = 1, mail = mail, date = DateTime.Now, message = "a <br> b" }, new OptionInfo(), null );
+			NichComment comment = new NichComment( new ArticleInfo { no = 1, mail = mail, date = DateTime.Now, message = "a\nb" }, new OptionInfo(), null );
 			comment.init();
 			Assert.Equal( expected, comment.viewMode );
 			Assert.Equal( "a b", comment.Text );
@@ -53,7 +53,7 @@ namespace DalvoDex.overlay.Tests
 			options.realive.AAChars = "│─";
 			options.realive.LeastAACharCount = 4;
 			options.realive.NotVisibleAAFlag = true;
-			ArticleInfo aa = new ArticleInfo { no = 1, mail = "", date = DateTime.Now, message = "│─<br>─│" };
+			ArticleInfo aa = new ArticleInfo { no = 1, mail = "", date = DateTime.Now, message = "│─\n─│" };
 			ArticleInfo fewer = new ArticleInfo { no = 2, mail = "", date = DateTime.Now, message = "│─ text" };
 
 			Assert.False( new NichComment( aa, options, null ).viewFlag );
