@@ -62,7 +62,7 @@ public class DataRulesTests
         Assert.Equal(NGInfoType.ID, ng.ngType);
         Assert.Equal("a", ng.text);
         Assert.True(ng.isPenultyOut);
-        // Out stays out after a reset, and is not added twice; the reset clears the others' counts.
+        // Out stays out after a reset (added once); the reset clears the others' counts.
         Assert.False(p.checkCommentNGCheck(From("b")));
         p.limitReset();
         Assert.True(p.checkCommentNGCheck(From("a")));
@@ -70,7 +70,6 @@ public class DataRulesTests
         Assert.False(p.checkCommentNGCheck(From("b")));
         Assert.False(p.checkCommentNGCheck(From("b")));
         Assert.True(p.checkCommentNGCheck(From("b")));
-        // The out rule hides that poster's next comments through the NG rules.
         Assert.True(NGUtils.ngCheck2ch(h, new ArticleInfo { id = "b", message = "x" }));
     }
 

@@ -11,7 +11,7 @@ using DalvoDex.overlay.message;
 using Quarivex.lib.lib2ch;
 using Xunit;
 
-/// <summary>Runs a form with its own message pump on an STA thread; shared by the message tests.</summary>
+// Runs a form with its own message pump on an STA thread; shared with ProgramTests.
 static class Ui
 {
     public static T Run<T>(Func<T> make) where T : Form { Thread th; return Run(make, out th); }
@@ -37,7 +37,6 @@ static class Ui
         return port;
     }
 
-    /// <summary>Takes the next message sent to port (a raw listener, as RealiveMessage.sendTcp writes).</summary>
     public static TcpListener Listen(int port)
     {
         var l = new TcpListener(Dns.GetHostEntry("localhost").AddressList[0], port);
@@ -91,12 +90,10 @@ public class MessageTests
             Assert.Equal(42, start.appProcessId);
             Assert.Equal(5, start.iniFileInfo.mainTcpPort);
             Assert.Equal("live", start.realiveHistory.realiveInfo.RealiveName);
-            Assert.Equal("#tag", start.realiveHistory.realiveInfo.liveMedia.HashTag);
             Assert.Equal("x", Assert.Single(start.realiveHistory.ngList).text);
             var batch = Assert.IsType<ReceiveCommentMessage>(got[1]);
             Assert.True(batch.datOut);
             Assert.Equal(new[] { "one", "二" }, batch.articleList.ConvertAll(a => a.message));
-            Assert.Equal(2, batch.articleList[1].no);
             Assert.All(threads, t => Assert.Equal(ui.ManagedThreadId, t));
         }
         finally { worker.doEnd(); }

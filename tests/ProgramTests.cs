@@ -53,14 +53,13 @@ public class ProgramTests
                 Tweet("fan", "other tag") + "]}";
             new ReceiveCommentMessage { statusResult = new TwitterStatusResult { jsonData = json } }.sendTcp(enginePort);
             Ui.Until(() => view.graphViewCommentList.Count > 0, "comment reached the view worker");
-            Thread.Sleep(300);
-            // The NG'd poster and the post without the hashtag are left out.
+            Thread.Sleep(300); // the NG'd poster and the post without the hashtag stay out
             Assert.Equal(new[] { "#tc hello" }, view.graphViewCommentList.ToArray().Select(c => c.Text));
         }
         finally { main.Stop(); }
     }
 
-    // A board that accepts every post to /test/bbs.cgi and keeps the last post body.
+    // A board that accepts every post and keeps the last body.
     class Board : IDisposable
     {
         public readonly string url = "http://127.0.0.1:" + Ui.FreePort() + "/";
@@ -99,7 +98,7 @@ public class ProgramTests
     {
         string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        // The session file the controller starts with: a windowless board session locked on to a short program.
+        // OnLoad starts this session file: a windowless board session locked on to /bin/true.
         string file = Path.Combine(dir, "session.xml");
         File.WriteAllText(file, "<RealiveInfo><RealiveName>boot</RealiveName><appInfo><appPath>/bin/true</appPath></appInfo>" +
             "<realiveRunMode>TCENGINE</realiveRunMode></RealiveInfo>");

@@ -64,7 +64,7 @@ namespace DalvoDex.overlay.data
 		public int CommentListboxLimit = 500;
 		public bool NotVisibleAAFlag = true;
 		public string AAChars = "─│┌┐┘└├┬┤┴┼━┃＿￣／＼∧∨";
-		public int LeastAACharCount = 5;
+		public int LeastAACharCount = 10;
 		/// <summary>
 		/// Comments one poster may send in one pass before being put out (0: no limit).
 		/// </summary>
