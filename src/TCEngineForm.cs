@@ -110,6 +110,12 @@ namespace DalvoDex.overlay
             viewWorker = RealiveViewWorker.CreateWorker(realiveHistory, transForm, message.iniFileInfo);
             viewWorker.tcpPort = message.tcpPort;
             viewWorker.adsenseWorker = adsenseWorker;
+            NichViewWorker nichViewWorker = viewWorker as NichViewWorker;
+            if (nichViewWorker != null)
+            {
+                nichViewWorker.onCurrentThreadSelect = threadInfo => sendThreadInfo(RealiveMessageEnum.CurrentThreadChange, threadInfo);
+                nichViewWorker.onNextThreadSelect = threadInfo => sendThreadInfo(RealiveMessageEnum.NextThreadResponse, threadInfo);
+            }
             viewWorker.init();
             if (!viewWorker.before())
             {
@@ -122,6 +128,18 @@ namespace DalvoDex.overlay
                 return;
             }
             viewWorker.doStart();
+        }
+
+        /// <summary>
+        /// Tells the controller's data worker which thread the view worker took.
+        /// </summary>
+        private void sendThreadInfo(RealiveMessageEnum orderType, Quarivex.lib.lib2ch.ThreadInfo threadInfo)
+        {
+            NichThreadInfoMessage message = new NichThreadInfoMessage();
+            message.orderType = orderType;
+            message.tcpPort = tcpPort;
+            message.threadInfo = threadInfo;
+            message.sendTcp(mainTcpPort);
         }
 
         private void onReceiveComment(ReceiveCommentMessage message)
