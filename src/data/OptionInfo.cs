@@ -76,7 +76,7 @@ namespace DalvoDex.overlay.data
 	{
 		public int TimeLineInterval = 5000;
 		public int TimeLineRange = 2000;
-		public int nextListViewPos = 1;
+		public int nextListViewPos = 950;
 		public AutoThreadSelectMode autoThreadSelectMode = AutoThreadSelectMode.NEW_CREATE_SELECT;
 	}
 
