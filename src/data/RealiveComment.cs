@@ -62,8 +62,6 @@ namespace DalvoDex.overlay.data
 
 		/// <summary>Space separated commands: place (ue, shita, naka), size (big, medium, small), colour.</summary>
 		public string command = "";
-		/// <summary>SIZE_SMALL, SIZE_NORMAL or SIZE_LARGE, set by init().</summary>
-		public string sizeName = SIZE_NORMAL;
 
 		protected OptionInfo optionInfo;
 		protected Control control;
@@ -77,7 +75,7 @@ namespace DalvoDex.overlay.data
 		/// <summary>
 		/// Colour of a dialog colour name; white when the name is unknown.
 		/// </summary>
-		public static bool getColor( string name, out Color color )
+		private static bool getColor( string name, out Color color )
 		{
 			int i = Array.IndexOf( colorNames, ( name ?? "" ).Trim().ToLowerInvariant() );
 			color = i >= 0 ? colors[i] : colors[0];
@@ -92,7 +90,7 @@ namespace DalvoDex.overlay.data
 			Color color;
 			getColor( optionInfo.commentColor, out color );
 			viewMode = CommentViewMode.Scroll;
-			sizeName = SIZE_NORMAL;
+			string sizeName = SIZE_NORMAL;
 
 			foreach ( string word in ( command ?? "" ).Split( new char[] { ' ', '\u3000' }, StringSplitOptions.RemoveEmptyEntries ) ) {
 				string cmd = word.ToLowerInvariant();

@@ -18,7 +18,7 @@ namespace DalvoDex.overlay.data
 
 			comment = status.Text ?? "";
 			Text = comment.Replace( "\r", "" ).Replace( "\n", " " );
-			userId = status.UserId ?? "";
+			userId = status.ScreenName ?? "";
 			commentDate = status.CreateDate;
 			commentDateStr = status.CreateDate.ToString( "HH:mm:ss" );
 		}

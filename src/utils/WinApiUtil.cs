@@ -8,8 +8,6 @@ namespace DalvoDex.overlay.utils
 	/// </summary>
 	public class WinApiUtil
 	{
-		public const int WM_COPYDATA = 0x004A;
-
 		[StructLayout( LayoutKind.Sequential )]
 		public struct WinApiRect
 		{

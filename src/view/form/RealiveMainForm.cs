@@ -203,9 +203,9 @@ namespace DalvoDex.overlay.view.form
 				{
 					processInfo.runStatus = RealiveRunStatus.runend;
 					new RealiveEndMessage().sendTcp(processInfo.tcpPort);
+					showSessionList();
 				}
 			}
-			showSessionList();
 		}
 
 		private void showSessionList()
