@@ -156,9 +156,6 @@ namespace DalvoDex.overlay
                 nichViewWorker.selectThreadInfo( threadInfo );
             } else if( threadSelectMode == ThreadSelectMode.next ) {
                 nichViewWorker.selectNextThreadInfo( threadInfo );
-                // Picking a next thread also ends selection mode in the worker. Current and first
-                // mode leave it as it is.
-                nichViewWorker.selectMode = false;
             }
             
             // The search keyword is saved back only if it is not blank. The regex flag is saved
@@ -215,6 +212,16 @@ namespace DalvoDex.overlay
                 Close();
             }
 
+        }
+
+        /// <summary>
+        /// However the dialog closes, the worker leaves selection mode, so it can offer a thread
+        /// again.
+        /// </summary>
+        protected override void OnFormClosed( FormClosedEventArgs e )
+        {
+            nichViewWorker.selectMode = false;
+            base.OnFormClosed( e );
         }
 
         /// <summary>

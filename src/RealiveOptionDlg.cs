@@ -68,8 +68,8 @@ namespace DalvoDex.overlay
             if ( cmbSmallFont.SelectedIndex == -1 )
             {
                 MessageDlgUtil.ShowErrorMessage(this, "小フォントを指定してください。" );
-                // Setting DialogResult to None cancels the close that btnOk's DialogResult.OK
-                // would otherwise cause, so the dialog stays open for correction.
+                // btnOk carries no DialogResult: the dialog closes as OK only once every entry
+                // passes, and otherwise stays open for correction.
                 this.DialogResult = DialogResult.None;
                 return;
             }
@@ -132,6 +132,7 @@ namespace DalvoDex.overlay
             }
             // 設定情報に画面内容を反映させる
             setOptionInfo();
+            this.DialogResult = DialogResult.OK;
 		}
 
         /// <summary>

@@ -42,6 +42,10 @@ namespace DalvoDex.overlay
         private TransForm transForm;
         private RealiveViewWorker viewWorker;
         private Label lblStatus;
+        private TextBox txtTitle;
+        private TextBox txtCommand;
+        private TextBox txtComment;
+        private CheckBox chk184;
         private bool ended;
         private AdsenseWorker adsenseWorker;
         private TCAdsenseControl adsControl;
@@ -52,7 +56,7 @@ namespace DalvoDex.overlay
             this.mainTcpPort = mainTcpPort;
 
             Text = "tcoverlay engine " + tcpPort;
-            ClientSize = new Size(308, 140);
+            ClientSize = new Size(308, 212);
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             lblStatus = new Label { Location = new Point(8, 8), Size = new Size(284, 20), Text = "開始待ち" };
             Button btnList = new Button { Location = new Point(8, 40), Size = new Size(136, 28), Text = "コメント一覧" };
@@ -61,12 +65,22 @@ namespace DalvoDex.overlay
             btnPosition.Click += btnPosition_Click;
             Controls.AddRange(new Control[] { lblStatus, btnList, btnPosition });
 
+            Label lblTitle = new Label { Location = new Point(8, 79), Size = new Size(96, 16), Text = "名前" };
+            txtTitle = new TextBox { Location = new Point(104, 76), Size = new Size(132, 20) };
+            chk184 = new CheckBox { Location = new Point(244, 76), Size = new Size(48, 20), Text = "184" };
+            Label lblCommand = new Label { Location = new Point(8, 103), Size = new Size(96, 16), Text = "メール/コマンド" };
+            txtCommand = new TextBox { Location = new Point(104, 100), Size = new Size(188, 20) };
+            txtComment = new TextBox { Location = new Point(8, 124), Size = new Size(212, 20) };
+            Button btnPost = new Button { Location = new Point(224, 122), Size = new Size(68, 24), Text = "書き込み" };
+            btnPost.Click += btnPost_Click;
+            Controls.AddRange(new Control[] { lblTitle, txtTitle, chk184, lblCommand, txtCommand, txtComment, btnPost });
+
             adsenseWorker = new AdsenseWorker();
             adsenseWorker.initOverlay();
             adsenseWorker.init();
             adsControl = new TCAdsenseControl();
             adsControl.adsenseWorker = adsenseWorker;
-            adsControl.Location = new Point(0, 76);
+            adsControl.Location = new Point(0, 152);
             Controls.Add(adsControl);
             adsControl.init();
         }
@@ -158,6 +172,14 @@ namespace DalvoDex.overlay
         private void onRealiveModify(RealiveModifyMessage message)
         {
             if (viewWorker == null) return;
+            // The posters this engine's penalty rule put out stay out under the new list.
+            foreach (NGInfo ngInfo in realiveHistory.ngList.ToArray())
+            {
+                if (ngInfo.isPenultyOut && !message.ngList.Exists(n => n.isPenultyOut && n.text == ngInfo.text))
+                {
+                    message.ngList.Add(ngInfo);
+                }
+            }
             realiveHistory.ngList = message.ngList;
             viewWorker.NGReset();
         }
@@ -165,9 +187,34 @@ namespace DalvoDex.overlay
         private void onNextThreadRequest(NichNextThreadRequestMessage message)
         {
             NichViewWorker nichViewWorker = viewWorker as NichViewWorker;
-            if (nichViewWorker == null || nichViewWorker.selectMode) return;
+            if (nichViewWorker == null) return;
+            // In an automatic mode the view worker's own choice answers; the dialog is for the
+            // manual mode.
+            if (nichViewWorker.optionInfo.option2ch(realiveHistory.realiveInfo.liveMedia.boardType).autoThreadSelectMode
+                != AutoThreadSelectMode.NOT_AUTO_SELECT)
+            {
+                Quarivex.lib.lib2ch.ThreadInfo threadInfo = nichViewWorker.threadAutoSelect();
+                if (threadInfo != null) nichViewWorker.onNextThreadSelect(threadInfo);
+                return;
+            }
+            if (nichViewWorker.selectMode) return;
             nichViewWorker.selectMode = true;
-            new NextThreadDlg(this, realiveHistory.realiveInfo, nichViewWorker, ThreadSelectMode.next).Show();
+            new NextThreadDlg(null, realiveHistory.realiveInfo, nichViewWorker, ThreadSelectMode.next).Show();
+        }
+
+        /// <summary>
+        /// Asks the controller to post the comment through this session; the answer comes back to
+        /// this engine's port.
+        /// </summary>
+        private void btnPost_Click(object sender, EventArgs e)
+        {
+            PostCommentRequestMessage message = new PostCommentRequestMessage();
+            message.tcpPort = tcpPort;
+            message.title = txtTitle.Text;
+            message.command = txtCommand.Text;
+            message.comment = txtComment.Text;
+            message.check184 = chk184.Checked;
+            message.sendTcp(mainTcpPort);
         }
 
         private void onPostCommentResponse(PostCommentResponseMessage message)

@@ -84,7 +84,6 @@ namespace DalvoDex.overlay {
 			//
 			// btnOk
 			//
-			this.btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.btnOk.Location = new System.Drawing.Point(43, 88);
 			this.btnOk.Name = "btnOk";
 			this.btnOk.Size = new System.Drawing.Size(95, 27);

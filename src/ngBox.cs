@@ -189,14 +189,15 @@ namespace DalvoDex.overlay {
 			string validArg = this.validate();
 			if (validArg != null) {
 				MessageDlgUtil.ShowErrorMessage(this, validArg, this.Text);
-				// The OK button's DialogResult closes the form, so it is reset to None here to
-				// keep the dialog open when validation fails.
+				// The OK button carries no DialogResult, so the dialog stays open when validation
+				// fails.
 				this.DialogResult = DialogResult.None;
 				return;
 			}
 			// ngInfo is filled only after validation passes, so callers read it only when the
 			// dialog returns OK.
 			setBoxInfo();
+			this.DialogResult = DialogResult.OK;
 		}
 	}
 }

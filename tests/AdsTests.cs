@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using DalvoDex.share.advertise;
 using Quarivex.lib.amazon;
@@ -43,16 +44,7 @@ public class AdsTests
     [Fact]
     public void OverlayKeywordsPickSearchWords()
     {
-        var queries = new List<string>();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var server = new Thread(() => ServeProxy(listener, queries)) { IsBackground = true };
-        server.Start();
-        IWebProxy oldProxy = WebRequest.DefaultWebProxy;
-        // Local addresses bypass it, so other tests talking to 127.0.0.1 meanwhile are not affected.
-        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/", true);
-        try
+        ThroughProxy(queries =>
         {
             var worker = new AdsenseWorker();
             worker.initOverlay();
@@ -69,6 +61,38 @@ public class AdsTests
             // The word and the only overlay keyword were used already: no second search.
             worker.amazonSearchWithOverlay(new string[] { "日本代表" });
             Assert.Single(queries);
+        });
+    }
+
+    [Fact]
+    public void AdSearchesInARowDoNotWaitOnEachOther()
+    {
+        ThroughProxy(queries =>
+        {
+            // One worker serves every session: each search must give its connection back.
+            var worker = new AdsenseWorker();
+            worker.initOverlay();
+            var searches = Task.Run(() => { for (int i = 0; i < 5; i++) worker.amazonSearchWithOverlay(new[] { "番組" + i }); });
+            Assert.True(searches.Wait(20000), "an ad search waited on an earlier one");
+            Assert.Equal(5, queries.Count);
+        });
+    }
+
+    // Runs the body with the ad servers reached through ServeProxy, which records the searches.
+    private static void ThroughProxy(Action<List<string>> body)
+    {
+        var queries = new List<string>();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var server = new Thread(() => ServeProxy(listener, queries)) { IsBackground = true };
+        server.Start();
+        IWebProxy oldProxy = WebRequest.DefaultWebProxy;
+        // Local addresses bypass it, so other tests talking to 127.0.0.1 meanwhile are not affected.
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/", true);
+        try
+        {
+            body(queries);
         }
         finally
         {

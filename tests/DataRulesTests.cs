@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using DalvoDex.overlay.data;
 using DalvoDex.overlay.NicoLiveAPI;
 using DalvoDex.overlay.utils;
@@ -99,5 +101,20 @@ public class DataRulesTests
         var list = new List<ThreadListInfo> { t("a.dat", 1, 300), cur, t("full.dat", 5, 1000), t("b.dat", 2, 50) };
         Assert.Equal(expected, RealiveUtils.threadAutoSelect(h, new ThreadInfo(cur), list).datFile);
         Assert.Null(RealiveUtils.threadAutoSelect(h, new ThreadInfo(cur), new List<ThreadListInfo> { cur, t("f.dat", 3, 1000) }));
+    }
+
+    [Fact]
+    public void SavedOptionsReadBackEqual()
+    {
+        var options = new OptionInfo { commentColor = "green", commentSpeed = 150 };
+        options.option2chnet.autoThreadSelectMode = AutoThreadSelectMode.MAX_RES_SELECT;
+        options.realive.PenaltyOutCount = 3;
+        options.twitter.accessToken = "token";
+        string path = Path.GetTempFileName();
+        options.save(path);
+        Func<OptionInfo, string> xml = o => { var w = new StringWriter(); new XmlSerializer(typeof(OptionInfo)).Serialize(w, o); return w.ToString(); };
+        OptionInfo back = OptionInfo.load(path);
+        Assert.Equal("green", back.commentColor);
+        Assert.Equal(xml(options), xml(back));
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -55,8 +56,125 @@ public class ProgramTests
             Ui.Until(() => view.graphViewCommentList.Count > 0, "comment reached the view worker");
             Thread.Sleep(300); // the NG'd poster and the post without the hashtag stay out
             Assert.Equal(new[] { "#tc hello" }, view.graphViewCommentList.ToArray().Select(c => c.Text));
+
+            // A poster the penalty rule put out stays out when the controller sends a new NG list.
+            var engineHistory = (RealiveHistory)Field(form, "realiveHistory");
+            string flood = string.Join(",", Enumerable.Repeat(Tweet("flooder", "#tc flood"), 11));
+            new ReceiveCommentMessage { statusResult = new TwitterStatusResult { jsonData = "{\"statuses\":[" + flood + "]}" } }.sendTcp(enginePort);
+            Ui.Until(() => engineHistory.ngList.ToArray().Any(n => n.isPenultyOut && n.text == "flooder"), "flooder put out");
+            var before = engineHistory.ngList;
+            new RealiveModifyMessage { ngList = new System.Collections.Generic.List<NGInfo> { new NGInfo { ngType = NGInfoType.COMMENT, text = "buy" } } }.sendTcp(enginePort);
+            Ui.Until(() => engineHistory.ngList != before, "new NG list taken");
+            Assert.Equal(new[] { "buy", "flooder" }, engineHistory.ngList.Select(n => n.text));
+            Assert.True(engineHistory.ngList[1].isPenultyOut);
         }
         finally { main.Stop(); }
+    }
+
+    [Fact]
+    public void PostTypedInEngineBoxReachesBoard()
+    {
+        int enginePort = Ui.FreePort(), mainPort = Ui.FreePort();
+        var main = Ui.Listen(mainPort);
+        var form = Ui.Run(() => new TCEngineForm(enginePort, mainPort));
+        string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            Assert.IsType<RealiveAppRequestMessage>(Ui.Take(main));
+            form.Invoke(new Action(() =>
+            {
+                ((TextBox)Field(form, "txtTitle")).Text = "名無し";
+                ((TextBox)Field(form, "txtCommand")).Text = "sage";
+                ((TextBox)Field(form, "txtComment")).Text = "こんにちは";
+                form.Controls.OfType<Button>().Single(b => b.Text == "書き込み").PerformClick();
+            }));
+            var request = Assert.IsType<PostCommentRequestMessage>(Ui.Take(main));
+            Assert.Equal(enginePort, request.tcpPort);
+
+            // As the controller hands it to the session's data worker.
+            using (var board = new Board())
+            {
+                var worker = (NichDataWorker)Session(enginePort, dir).realiveDataWorker;
+                worker.setThreadInfo(new ThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "111.dat", title = "t" }));
+                Assert.Equal(0, worker.postComment(request).responseCode);
+                var form2 = System.Web.HttpUtility.ParseQueryString(board.lastPost, Encoding.GetEncoding("shift_jis"));
+                Assert.Equal(new[] { "111", "名無し", "sage", "こんにちは" }, new[] { form2["key"], form2["FROM"], form2["mail"], form2["MESSAGE"] });
+            }
+        }
+        finally { main.Stop(); }
+    }
+
+    // A board session's view worker over the Board, with a main port that takes its thread messages.
+    static NichViewWorker BoardView(Board board, TcpListener main, int mainPort, AutoThreadSelectMode mode)
+    {
+        board.subject = "300.dat<>実況 part3 (5)\n200.dat<>実況 part2 (999)\n";
+        var info = new RealiveInfo { RealiveName = "b" };
+        info.liveMedia.boardInfo = new Board2chInfo(board.url + "live/", Board2chType.NICH);
+        info.liveMedia.thread = "実況";
+        var history = new RealiveHistory { historyId = "b", realiveInfo = info, optionInfo = new OptionInfo() };
+        history.optionInfo.option2chnet.autoThreadSelectMode = mode;
+        new Thread(() => { try { while (true) Ui.Take(main, 600000); } catch { } }) { IsBackground = true }.Start();
+        return new NichViewWorker(history, Ui.Run(() => new TransForm()), new IniFileInfo { mainTcpPort = mainPort });
+    }
+
+    [Theory]
+    [InlineData(ThreadSelectMode.next, "キャンセル")]
+    [InlineData(ThreadSelectMode.next, "選択")]
+    [InlineData(ThreadSelectMode.current, "選択")]
+    public void ClosingThreadDialogEndsSelectionMode(ThreadSelectMode mode, string button)
+    {
+        int mainPort = Ui.FreePort();
+        var main = Ui.Listen(mainPort);
+        using (var board = new Board())
+        {
+            try
+            {
+                var worker = BoardView(board, main, mainPort, AutoThreadSelectMode.NOT_AUTO_SELECT);
+                worker.selectMode = true;
+                var dlg = Ui.Run(() => new NextThreadDlg(null, worker.realiveInfo, worker, mode));
+                dlg.Invoke(new Action(() =>
+                {
+                    dlg.Controls.Find("lstThreadList", true).OfType<ListBox>().Single().SelectedIndex = 0;
+                    dlg.Controls.Find(button == "選択" ? "btnSelect" : "btnCancel", true).OfType<Button>().Single().PerformClick();
+                }));
+                Ui.Until(() => !worker.selectMode, "selection mode ended");
+                Assert.True(dlg.IsDisposed || !dlg.Visible);
+                if (mode == ThreadSelectMode.current && button == "選択") Assert.Equal("300.dat", worker.currentThreadInfo.datFile);
+            }
+            finally { main.Stop(); }
+        }
+    }
+
+    [Fact]
+    public void FinishedThreadPostsAllShownBeforeNextThread()
+    {
+        int mainPort = Ui.FreePort();
+        var main = Ui.Listen(mainPort);
+        using (var board = new Board())
+        {
+            try
+            {
+                var worker = BoardView(board, main, mainPort, AutoThreadSelectMode.NOT_AUTO_SELECT);
+                worker.selectMode = true; // no dialog in this test
+                worker.threadInfo = new ThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "200.dat", title = "part2" });
+                worker.selectNextThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "300.dat", title = "part3" });
+                int shownAtSwitch = -1;
+                worker.onCurrentThreadSelect = t => shownAtSwitch = worker.commentList.Count;
+                new Thread(worker.run) { IsBackground = true }.Start();
+                Thread.Sleep(300);
+                // The thread's last ten posts, past nextListViewPos, arrive with datOut.
+                worker.addComment(new ReceiveCommentMessage { datOut = true, articleList = Enumerable.Range(991, 10)
+                    .Select(no => new ArticleInfo { no = no, date = DateTime.Now, mail = "", message = "p" + no }).ToList() });
+                Ui.Until(() => shownAtSwitch >= 0, "switched to the next thread");
+                Thread.Sleep(500);
+                worker.TerminateFlg = true;
+                Assert.Equal(10, shownAtSwitch);
+                Assert.Equal("300.dat", worker.currentThreadInfo.datFile);
+                Assert.Equal(10, worker.commentList.Count);
+            }
+            finally { main.Stop(); }
+        }
     }
 
     // A board that accepts every post and keeps the last body.
@@ -64,6 +182,7 @@ public class ProgramTests
     {
         public readonly string url = "http://127.0.0.1:" + Ui.FreePort() + "/";
         public string lastPost;
+        public string subject = "";
         readonly HttpListener listener = new HttpListener();
         public Board()
         {
@@ -74,8 +193,9 @@ public class ProgramTests
                 {
                     HttpListenerContext c;
                     try { c = listener.GetContext(); } catch { return; }
-                    lastPost = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    byte[] body = Encoding.GetEncoding("shift_jis").GetBytes("<html><head><title>書きこみました。</title></head></html>");
+                    if (c.Request.HttpMethod == "POST") lastPost = new StreamReader(c.Request.InputStream).ReadToEnd();
+                    byte[] body = Encoding.GetEncoding("shift_jis").GetBytes(c.Request.Url.AbsolutePath.EndsWith("subject.txt")
+                        ? subject : "<html><head><title>書きこみました。</title></head></html>");
                     c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
                 }

@@ -399,10 +399,10 @@ namespace DalvoDex.overlay.core
                                 }
                             }
 
-                            // datOut is acted on only after a pass that showed comments, so the
-                            // final comments of a finished thread are displayed before threadInfo
-                            // is cleared.
-                            if (datOut)
+                            // datOut is acted on only after a pass that showed comments and left
+                            // none queued, so all the final comments of a finished thread are
+                            // displayed before threadInfo is cleared.
+                            if (datOut && articleCommentList.Count == 0)
                             {
                                 lock (lockObj)
                                 {

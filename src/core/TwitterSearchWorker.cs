@@ -201,7 +201,7 @@ namespace DalvoDex.overlay.core
 
                 // Sleeps in slices of at most 200 ms so doEnd is noticed quickly. Example: an
                 // interval of 1100 gives five 200 ms sleeps and then one of 100 ms.
-                for (int i = 0; i < twitterInterval; i++)
+                for (int i = 0; i < twitterInterval; )
                 {
                     if (terminateFlg)
                     {

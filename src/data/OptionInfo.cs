@@ -54,6 +54,17 @@ namespace DalvoDex.overlay.data
 				return (OptionInfo)new XmlSerializer(typeof(OptionInfo)).Deserialize(reader);
 			}
 		}
+
+		/// <summary>
+		/// Writes the options in the form that load reads.
+		/// </summary>
+		public void save(string path)
+		{
+			using (StreamWriter writer = new StreamWriter(path))
+			{
+				new XmlSerializer(typeof(OptionInfo)).Serialize(writer, this);
+			}
+		}
 	}
 
 	[Serializable]

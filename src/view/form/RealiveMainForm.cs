@@ -180,6 +180,7 @@ namespace DalvoDex.overlay.view.form
 			RealiveOptionDlg dlg = new RealiveOptionDlg(realiveHistory, optionInfo, realiveHistory.startDate);
 			if (dlg.ShowDialog(this) != DialogResult.OK) return;
 
+			optionInfo.save(TenUtils.getStartupPath() + @"\" + OptionInfo.FILE_NAME);
 			processList.sendOptionInfo(optionInfo);
 			if (twitterSearchWorker != null) twitterSearchWorker.modifyTwitterSetup(optionInfo);
 			if (dlg.ngModifyFlg)

@@ -931,7 +931,7 @@ namespace DalvoDex.share.advertise
             this.linkAdsense.LinkBehavior = System.Windows.Forms.LinkBehavior.HoverUnderline;
             this.linkAdsense.Name = "linkAdsense";
             this.linkAdsense.Size = new System.Drawing.Size(308, 59);
-            this.linkAdsense.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.linkAdsense.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.linkAdsense.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkAdsense_LinkClicked);
             //
             // Adsense

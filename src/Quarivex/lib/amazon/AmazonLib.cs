@@ -208,12 +208,14 @@ namespace Quarivex.lib.amazon
             try
             {
                 WebRequest request = WebRequest.Create(url);
-                WebResponse response = request.GetResponse();
                 XmlDocument document = new XmlDocument();
                 // A null resolver stops the parser from fetching external DTDs or entities named
                 // in the response.
                 document.XmlResolver = null;
-                document.Load(response.GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    document.Load(response.GetResponseStream());
+                }
 
                 // This lookup is namespace-qualified, while itemSearch matches Message in any
                 // namespace.
@@ -252,10 +254,12 @@ namespace Quarivex.lib.amazon
             try
             {
                 WebRequest request = WebRequest.Create(url);
-                WebResponse response = request.GetResponse();
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
-                document.Load(response.GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    document.Load(response.GetResponseStream());
+                }
 
                 // Any Message element anywhere in the reply counts as an error. The throw happens
                 // before any item is added, so the call adds nothing.
