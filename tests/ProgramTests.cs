@@ -162,7 +162,7 @@ public class ProgramTests
                 int shownAtSwitch = -1;
                 worker.onCurrentThreadSelect = t => shownAtSwitch = worker.commentList.Count;
                 new Thread(worker.run) { IsBackground = true }.Start();
-                Thread.Sleep(300);
+                Thread.Sleep(1000); // run() clears datOut as it starts
                 // The thread's last ten posts, past nextListViewPos, arrive with datOut.
                 worker.addComment(new ReceiveCommentMessage { datOut = true, articleList = Enumerable.Range(991, 10)
                     .Select(no => new ArticleInfo { no = no, date = DateTime.Now, mail = "", message = "p" + no }).ToList() });
