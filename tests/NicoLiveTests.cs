@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using DalvoDex.overlay.core.log;
 using DalvoDex.overlay.data;
 using DalvoDex.overlay.NicoLiveAPI;
 using Xunit;
@@ -148,6 +149,23 @@ namespace DalvoDex.overlay.Tests
             Assert.Equal(3, nico.commentList.Count);
             nico.disconnect();
             server.Stop();
+        }
+
+        [Fact]
+        public void LogLineAfterSizeRolloverIsWritten()
+        {
+            OptionInfo option = new OptionInfo();
+            option.realive.LiveCommentPath = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
+            option.realive.LiveCommentFileSize = 1;
+            NicoLiveLogger logger = new NicoLiveLogger(option, new RealiveHistory { historyId = "n" });
+            logger.start();
+            logger.info("<thread thread=\"1\"/>");
+            logger.info("<chat no=\"1\">" + new string('x', 1100000) + "</chat>");
+            logger.info("<chat no=\"2\">after</chat>");
+            logger.end();
+            Assert.Equal(new[] { "<thread thread=\"1\">", "<chat no=\"2\">after</chat>", "</thread>" },
+                File.ReadAllLines(Path.Combine(option.realive.LiveCommentPath, "n", "nicolive_2.xml")));
+            Directory.Delete(option.realive.LiveCommentPath, true);
         }
 
         static string ReadItem(TcpClient peer)

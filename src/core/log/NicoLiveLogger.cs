@@ -98,8 +98,12 @@ namespace DalvoDex.overlay.core.log
                     }
                     System.IO.TextWriter tw = System.IO.TextWriter.Synchronized(writer);
                     // On a rollover the first line of the new file is the saved thread element,
-                    // and the content that triggered the rollover is not written.
+                    // followed by the content when it is not itself the thread element.
                     tw.WriteLine(threadElement);
+                    if (!loggerInfo.content.StartsWith(element_thread))
+                    {
+                        tw.WriteLine(loggerInfo.content);
+                    }
                     realiveHistory.fileList.Add(filename);
                     firstWrite = true;
                 }
@@ -108,9 +112,8 @@ namespace DalvoDex.overlay.core.log
                     writer.WriteLine(loggerInfo.content);
                 }
                 FileInfo finfo = new FileInfo(filename);
-                // The limit is in megabytes. Example: 10 gives 10485760 bytes. The int product
-                // overflows for limits of 2048 or more.
-                if (finfo.Length > optionInfo.realive.LiveCommentFileSize * 1024 * 1024)
+                // The limit is in megabytes. Example: 10 gives 10485760 bytes.
+                if (finfo.Length > optionInfo.realive.LiveCommentFileSize * 1024L * 1024L)
                 {
                     currentIndex = currentIndex + 1;
                     firstWrite = false;
