@@ -129,7 +129,12 @@ namespace DalvoDex.overlay.core
                     // the changing Count caps each pass at about half the list.
                     for (int i = 0; i < nicoLive.commentList.Count; i++)
                     {
-                        NicoLiveComment liveComment = nicoLive.commentList[0];
+                        NicoLiveComment liveComment;
+                        // The connection's reader thread adds to the list under its lock.
+                        lock (nicoLive.commentList)
+                        {
+                            liveComment = nicoLive.commentList[0];
+                        }
                         try
                         {
                             if (startTime <= liveComment.date)
@@ -140,7 +145,10 @@ namespace DalvoDex.overlay.core
 
                             // If the date check throws, the comment is not removed and the same
                             // item is tried again on the next pass.
-                            nicoLive.commentList.RemoveAt(0);
+                            lock (nicoLive.commentList)
+                            {
+                                nicoLive.commentList.RemoveAt(0);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -165,7 +173,19 @@ namespace DalvoDex.overlay.core
                             = new ReceiveCommentMessage();
                         responseMessage.nicoCommentList = liveCommentList;
                         responseMessage.channelInfo = channelInfo;
-                        responseMessage.sendTcp(realiveProcessInfo.tcpPort);
+                        try
+                        {
+                            responseMessage.sendTcp(realiveProcessInfo.tcpPort);
+                        }
+                        catch
+                        {
+                            // Put back in front, so they go out on the next pass.
+                            lock (nicoLive.commentList)
+                            {
+                                nicoLive.commentList.InsertRange(0, liveCommentList);
+                            }
+                            throw;
+                        }
                     }
 
                     

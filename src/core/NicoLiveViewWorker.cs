@@ -95,7 +95,14 @@ namespace DalvoDex.overlay.core
                     // Here the comment must be strictly after startTime.
                     for (int j = 0; j < nicoLiveCommentList.Count; j++)
                     {
-                        NicoLiveComment liveComment = nicoLiveCommentList[0];
+                        NicoLiveComment liveComment;
+                        lock (nicoLiveCommentList)
+                        {
+                            liveComment = nicoLiveCommentList[0];
+                            // Taken off the queue first, so a comment that throws below is not
+                            // tried again and the later ones go on.
+                            nicoLiveCommentList.RemoveAt(0);
+                        }
                         try
                         {
                             if (startTime < liveComment.date)
@@ -126,25 +133,20 @@ namespace DalvoDex.overlay.core
                                     penaltyList.checkCommentNGCheck(nicoComment);
                                 }
                             }
-
-                            
-                            // An exception thrown before this line leaves the comment at the
-                            // front, and it is tried again on the next pass.
-                            nicoLiveCommentList.RemoveAt(0);
-
-                            // nextChannelInfo is not cleared after the switch, so later
-                            // comparisons use channelInfo.
-                            if (liveComment == lastComment)
-                            {
-                                if (nextChannelInfo != null)
-                                {
-                                    channelInfo = nextChannelInfo;
-                                }
-                                lastComment = null;
-                            }
                         }
                         catch (Exception ex)
                         {
+                        }
+
+                        // nextChannelInfo is not cleared after the switch, so later
+                        // comparisons use channelInfo.
+                        if (liveComment == lastComment)
+                        {
+                            if (nextChannelInfo != null)
+                            {
+                                channelInfo = nextChannelInfo;
+                            }
+                            lastComment = null;
                         }
 
                         if (TerminateFlg)
@@ -289,36 +291,44 @@ namespace DalvoDex.overlay.core
 
         /// <summary>
         /// Assumes message.channelInfo is not null. With an empty queue, a changed thread id takes
-        /// effect at once; otherwise it waits until the queued comments have been shown.
+        /// effect at once; otherwise it waits until the comments queued from the old thread have
+        /// been shown.
         /// </summary>
         public override void addComment(ReceiveCommentMessage message)
         {
 
             List<NicoLiveComment> nicoLiveList = message.nicoCommentList;
-            if (channelInfo == null)
+            lock (nicoLiveCommentList)
             {
-                channelInfo = message.channelInfo;
-            }
-            else
-            {
-                if (!channelInfo.threadId.Equals(message.channelInfo.threadId))
+                if (channelInfo == null)
                 {
-                    if (nicoLiveCommentList.Count == 0)
+                    channelInfo = message.channelInfo;
+                }
+                else
+                {
+                    if (!channelInfo.threadId.Equals(message.channelInfo.threadId))
                     {
-                        lastComment = null;
-                        channelInfo = message.channelInfo;
-                    }
-                    else
-                    {
-                        lastComment = nicoLiveCommentList[nicoLiveCommentList.Count - 1];
-                        nextChannelInfo = message.channelInfo;
+                        if (nicoLiveCommentList.Count == 0)
+                        {
+                            lastComment = null;
+                            channelInfo = message.channelInfo;
+                        }
+                        else
+                        {
+                            // A switch already waiting keeps its last old-thread comment.
+                            if (lastComment == null)
+                            {
+                                lastComment = nicoLiveCommentList[nicoLiveCommentList.Count - 1];
+                            }
+                            nextChannelInfo = message.channelInfo;
+                        }
                     }
                 }
-            }
 
-            foreach (NicoLiveComment article in nicoLiveList)
-            {
-                nicoLiveCommentList.Add(article);
+                foreach (NicoLiveComment article in nicoLiveList)
+                {
+                    nicoLiveCommentList.Add(article);
+                }
             }
         }
     }
