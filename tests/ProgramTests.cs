@@ -146,8 +146,10 @@ public class ProgramTests
         }
     }
 
-    [Fact]
-    public void FinishedThreadPostsAllShownBeforeNextThread()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FinishedThreadPostsAllShownBeforeNextThread(bool lastNg)
     {
         int mainPort = Ui.FreePort();
         var main = Ui.Listen(mainPort);
@@ -161,6 +163,7 @@ public class ProgramTests
                 worker.selectNextThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "300.dat", title = "part3" });
                 int shownAtSwitch = -1;
                 worker.onCurrentThreadSelect = t => shownAtSwitch = worker.commentList.Count;
+                if (lastNg) worker.realiveHistory.ngList.Add(new NGInfo { ngType = NGInfoType.COMMENT, text = "p1000" });
                 new Thread(worker.run) { IsBackground = true }.Start();
                 Thread.Sleep(1000); // run() clears datOut as it starts
                 // The thread's last ten posts, past nextListViewPos, arrive with datOut.
@@ -169,20 +172,75 @@ public class ProgramTests
                 Ui.Until(() => shownAtSwitch >= 0, "switched to the next thread");
                 Thread.Sleep(500);
                 worker.TerminateFlg = true;
-                Assert.Equal(10, shownAtSwitch);
+                Assert.Equal(lastNg ? 9 : 10, shownAtSwitch);
                 Assert.Equal("300.dat", worker.currentThreadInfo.datFile);
-                Assert.Equal(10, worker.commentList.Count);
+                Assert.Equal(lastNg ? 9 : 10, worker.commentList.Count);
             }
             finally { main.Stop(); }
         }
     }
 
-    // A board that accepts every post and keeps the last body.
+    [Fact]
+    public void ThreadChosenWhileNextThreadIsTakenOver()
+    {
+        int mainPort = Ui.FreePort();
+        var main = Ui.Listen(mainPort);
+        using (var board = new Board())
+        {
+            try
+            {
+                var worker = BoardView(board, main, mainPort, AutoThreadSelectMode.NOT_AUTO_SELECT);
+                worker.selectNextThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "300.dat", title = "part3" });
+                worker.onCurrentThreadSelect = t => { };
+                var go = new ManualResetEvent(false);
+                bool chosen = false;
+                // The person picks a thread in the dialog (on the form thread) while run() takes over the next one.
+                worker.transForm.BeginInvoke(new Action(() =>
+                {
+                    go.WaitOne();
+                    worker.selectThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "200.dat", title = "part2" });
+                    chosen = true;
+                }));
+                new Thread(worker.run) { IsBackground = true }.Start();
+                Thread.Sleep(500);
+                go.Set();
+                Ui.Until(() => chosen, "the choice went through");
+                worker.TerminateFlg = true;
+            }
+            finally { main.Stop(); }
+        }
+    }
+
+    [Fact]
+    public void FullBatchOfPostsSentOnce()
+    {
+        int enginePort = Ui.FreePort();
+        var engine = Ui.Listen(enginePort);
+        string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        using (var board = new Board())
+        {
+            try
+            {
+                board.dat = string.Concat(Enumerable.Range(1, 100).Select(i => "n<><>2024/01/02 00:00:00 ID:x<> p" + i + " <>\n"));
+                var worker = (NichDataWorker)Session(enginePort, dir).realiveDataWorker;
+                worker.setThreadInfo(new ThreadInfo(new ThreadListInfo { boardUrl = board.url + "live/", datFile = "111.dat", title = "t" }));
+                new Thread(worker.run) { IsBackground = true }.Start();
+                Assert.Equal(100, Assert.IsType<ReceiveCommentMessage>(Ui.Take(engine)).articleList.Count);
+                Assert.False(engine.AcceptTcpClientAsync().Wait(1500), "the posts were sent again");
+                worker.TerminateFlg = true;
+            }
+            finally { engine.Stop(); }
+        }
+    }
+
+    // A board that accepts every post, keeps the last body and serves the same dat for every thread.
     class Board : IDisposable
     {
         public readonly string url = "http://127.0.0.1:" + Ui.FreePort() + "/";
         public string lastPost;
         public string subject = "";
+        public string dat = "";
         readonly HttpListener listener = new HttpListener();
         public Board()
         {
@@ -194,8 +252,9 @@ public class ProgramTests
                     HttpListenerContext c;
                     try { c = listener.GetContext(); } catch { return; }
                     if (c.Request.HttpMethod == "POST") lastPost = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    byte[] body = Encoding.GetEncoding("shift_jis").GetBytes(c.Request.Url.AbsolutePath.EndsWith("subject.txt")
-                        ? subject : "<html><head><title>書きこみました。</title></head></html>");
+                    string path = c.Request.Url.AbsolutePath;
+                    byte[] body = Encoding.GetEncoding("shift_jis").GetBytes(path.EndsWith("subject.txt") ? subject
+                        : path.EndsWith(".dat") ? dat : "<html><head><title>書きこみました。</title></head></html>");
                     c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
                 }

@@ -233,6 +233,8 @@ namespace DalvoDex.overlay.core
                         lock (this.threadInfo)
                         {
                             List<ArticleInfo> pList = threadInfo.getArticleInfoList();
+                            // Kept before the batching below takes the posts out of pList.
+                            int articleCount = pList.Count;
                             this.requestCount++;
                             if (pList.Count > 0)
                             {
@@ -248,7 +250,10 @@ namespace DalvoDex.overlay.core
                                     //DATバッファ配列を作る
                                     if (pList.Count <= NichDataWorker.hoseiValue)
                                     {
+                                        // The last batch takes the rest too, so an extra pass
+                                        // (exactly 100 or 200 posts) finds pList empty.
                                         list = pList;
+                                        pList = new List<ArticleInfo>();
                                     }
                                     else
                                     {
@@ -344,7 +349,7 @@ namespace DalvoDex.overlay.core
                             }
 
                             //負荷制御
-                            this.setInterval(pList.Count);
+                            this.setInterval(articleCount);
 
                             // Once the thread is marked datOut, its logger is closed and
                             // threadInfo is cleared. The next pass then switches to nextThread or
@@ -434,10 +439,14 @@ namespace DalvoDex.overlay.core
                                     }
                                     break;
                                 case RealiveRunMode.TCENGINE:
-                                    // threadAutoSelect swallows errors and may return null.
+                                    // threadAutoSelect swallows errors and may return null; then
+                                    // the next pass tries again.
                                     ThreadInfo threadInfo = this.threadAutoSelect();
                                     //新スレッド情報を設定する。
-                                    this.setThreadInfo(threadInfo);
+                                    if (threadInfo != null)
+                                    {
+                                        this.setThreadInfo(threadInfo);
+                                    }
                                     break;
                             }
                         }

@@ -275,12 +275,16 @@ namespace DalvoDex.overlay.core
                         // so only about half of the queue is taken per pass (for example 4 queued
                         // gives 2 taken) and the rest waits for the next pass. Comments that
                         // arrive during the loop are appended at the end and keep their order.
+                        // addComment fills the queue on another thread, so each access locks it.
                         for (int j = 0; j < articleCommentList.Count; j++)
                         {
                             try
                             {
-                                nichComment = articleCommentList[0];
-                                articleCommentList.RemoveAt(0);
+                                lock (articleCommentList)
+                                {
+                                    nichComment = articleCommentList[0];
+                                    articleCommentList.RemoveAt(0);
+                                }
                                 // Comments dated before startTime are removed from the queue and
                                 // then dropped.
                                 if (startTime <= nichComment.commentDate)
@@ -353,8 +357,8 @@ namespace DalvoDex.overlay.core
                         if (nichList.Count > 0)
                         {
                             // Only the newest shown comment decides whether the thread is close to
-                            // its end; a pass with no shown comments never starts a thread switch
-                            // or a datOut reset.
+                            // its end; a pass with no shown comments never looks for the next
+                            // thread.
                             NichComment nc = nichList[nichList.Count - 1];
 
                             ArticleInfo articleInfo = nc.articleInfo;
@@ -398,10 +402,14 @@ namespace DalvoDex.overlay.core
                                     }
                                 }
                             }
+                        }
 
-                            // datOut is acted on only after a pass that showed comments and left
-                            // none queued, so all the final comments of a finished thread are
-                            // displayed before threadInfo is cleared.
+                        // datOut is acted on once the queue is empty, so all the final comments
+                        // of a finished thread are handled before threadInfo is cleared, even
+                        // when the last ones were NG or filtered out or the message had none.
+                        // addComment sets datOut and queues its comments under the same lock.
+                        lock (articleCommentList)
+                        {
                             if (datOut && articleCommentList.Count == 0)
                             {
                                 lock (lockObj)
@@ -469,15 +477,17 @@ namespace DalvoDex.overlay.core
                             {
                                 threadInfo = nextThread;
                                 nextThread = null;
+                            }
 
-                                //onCurrentThreadSelect
-                                if (onCurrentThreadSelect != null)
+                            // Invoked outside lockObj: the form thread takes lockObj when a
+                            // thread is chosen in the dialog.
+                            //onCurrentThreadSelect
+                            if (onCurrentThreadSelect != null)
+                            {
+                                transForm.Invoke((NichDelegate)(() =>
                                 {
-                                    transForm.Invoke((NichDelegate)(() =>
-                                    {
-                                        onCurrentThreadSelect(threadInfo);
-                                    }));
-                                }
+                                    onCurrentThreadSelect(threadInfo);
+                                }));
                             }
                         }
                         else
@@ -770,27 +780,31 @@ namespace DalvoDex.overlay.core
             long diffTime = 0;
 
             // Each message overwrites datOut, so a later message without the flag can clear one
-            // that run() has not yet acted on.
-            datOut = message.datOut;
-
-            if (message.articleList != null)
+            // that run() has not yet acted on. run() reads the queue on its own thread, so datOut
+            // and the message's comments are set under the queue's lock together.
+            lock (articleCommentList)
             {
-                if (message.articleList.Count > 0)
+                datOut = message.datOut;
+
+                if (message.articleList != null)
                 {
-                    if (realiveHistory.realiveInfo.liveMedia.boardType == Board2chType.Nicovip)
+                    if (message.articleList.Count > 0)
                     {
-                        ArticleInfo lastArticle = message.articleList[message.articleList.Count - 1];
+                        if (realiveHistory.realiveInfo.liveMedia.boardType == Board2chType.Nicovip)
+                        {
+                            ArticleInfo lastArticle = message.articleList[message.articleList.Count - 1];
 
-                        diffTime = DateTime.Now.Ticks - lastArticle.date.Ticks;
-                    }
+                            diffTime = DateTime.Now.Ticks - lastArticle.date.Ticks;
+                        }
 
-                    foreach (ArticleInfo articleInfo in message.articleList)
-                    {
-                        NichComment nichComment =
-                            new NichComment(articleInfo, optionInfo, transForm);
-                        nichComment.viewRevisionTime = diffTime;
+                        foreach (ArticleInfo articleInfo in message.articleList)
+                        {
+                            NichComment nichComment =
+                                new NichComment(articleInfo, optionInfo, transForm);
+                            nichComment.viewRevisionTime = diffTime;
 
-                        articleCommentList.Add(nichComment);
+                            articleCommentList.Add(nichComment);
+                        }
                     }
                 }
             }

@@ -38,6 +38,10 @@ namespace DalvoDex.overlay.core.log
         /// </summary>
         private string logDirectory;
 
+        /// <summary>
+        /// Guards writer: opening, writing and closing it.
+        /// </summary>
+        private readonly object writerLock = new object();
 
         /// <summary>
         /// ログ?ァ?コンスト?ク?
@@ -66,13 +70,15 @@ namespace DalvoDex.overlay.core.log
         }
 
         public override void logWrite(LoggerInfo loggerInfo) {
-            if (writer == null) {
-                // The file is opened lazily on the first write and overwritten, not appended.
-                writer = new StreamWriter(logDirectory + @"\" + threadInfo.datFile, false, System.Text.Encoding.UTF8);
-                writer.AutoFlush = true;
+            lock (writerLock) {
+                if (writer == null) {
+                    // The file is opened lazily on the first write and overwritten, not appended.
+                    writer = new StreamWriter(logDirectory + @"\" + threadInfo.datFile, false, System.Text.Encoding.UTF8);
+                    writer.AutoFlush = true;
+                }
+                System.IO.TextWriter tw = System.IO.TextWriter.Synchronized(writer);
+                tw.WriteLine(loggerInfo.content);
             }
-            System.IO.TextWriter tw = System.IO.TextWriter.Synchronized(writer);
-            tw.WriteLine(loggerInfo.content);
         }
 
         /// <summary>
@@ -96,9 +102,8 @@ namespace DalvoDex.overlay.core.log
             {
                 return;
             }
-            // The lock is taken on the writer instance. A second close that finds null returns
-            // before it.
-            lock (writer)
+            // The same lock as logWrite, so a write never meets a closed or null writer.
+            lock (writerLock)
             {
                 if (writer != null)
                 {
