@@ -120,8 +120,10 @@ namespace DalvoDex.overlay.core {
 
                 // Responses that arrive before the start time are thrown away, so the session
                 // opens with no backlog.
-                if (statusResultList.Count > 0)
-                    statusResultList.Clear();
+                lock (statusResultList) {
+                    if (statusResultList.Count > 0)
+                        statusResultList.Clear();
+                }
                 Thread.Sleep(1000);
             }
 
@@ -138,11 +140,18 @@ namespace DalvoDex.overlay.core {
                 
                 
                 try {
-                    if (statusResultList.Count > 0) {
-                        // The first queued response is processed first. The list is not locked,
-                        // and addStatusResult can run on another thread.
-                        statusResult = analyzedJsonData(statusResultList[0]);
-                        statusResultList.RemoveAt(0);
+                    TwitterStatusResult queued = null;
+                    // The first queued response is taken off the list under its lock, since
+                    // addStatusResult runs on another thread. It is removed before it is parsed,
+                    // so a response that fails to parse is dropped and the later ones go on.
+                    lock (statusResultList) {
+                        if (statusResultList.Count > 0) {
+                            queued = statusResultList[0];
+                            statusResultList.RemoveAt(0);
+                        }
+                    }
+                    if (queued != null) {
+                        statusResult = analyzedJsonData(queued);
 
                         //Logファイル出力
                         if (logger != null) {
@@ -241,7 +250,9 @@ namespace DalvoDex.overlay.core {
             // Responses are queued only after the start time, so any that arrive earlier are
             // dropped.
             if (startTime <= DateTime.Now) {
-                statusResultList.Add(statusResult);
+                lock (statusResultList) {
+                    statusResultList.Add(statusResult);
+                }
             }
         }
         

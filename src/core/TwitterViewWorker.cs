@@ -62,9 +62,12 @@ namespace DalvoDex.overlay.core
             //放送前の場合、スレ?ドがとま?ない。
             while (startTime > DateTime.Now)
             {
-                if (statusResultList.Count > 0)
+                lock (statusResultList)
                 {
-                    statusResultList.Clear();
+                    if (statusResultList.Count > 0)
+                    {
+                        statusResultList.Clear();
+                    }
                 }
                 System.Threading.Thread.Sleep(1000);
             }
@@ -90,12 +93,22 @@ namespace DalvoDex.overlay.core
 
                     initList = new List<RealiveComment>();
 
-                    if (statusResultList.Count > 0)
+                    TwitterStatusResult queued = null;
+                    // Only one queued result is processed per 150 ms pass. Results are taken
+                    // oldest first, off the list under its lock, since addStatusResult runs on
+                    // another thread. The result is removed before it is parsed, so one that
+                    // fails to parse is dropped and the later ones go on.
+                    lock (statusResultList)
                     {
-                        // Only one queued result is processed per 150 ms pass. Results are taken
-                        // oldest first.
-                        statusResult = analyzedJsonData((TwitterStatusResult)statusResultList[0]);
-                        statusResultList.RemoveAt(0);
+                        if (statusResultList.Count > 0)
+                        {
+                            queued = statusResultList[0];
+                            statusResultList.RemoveAt(0);
+                        }
+                    }
+                    if (queued != null)
+                    {
+                        statusResult = analyzedJsonData(queued);
 
                         foreach (TwitterStatus status in statusResult.resultList)
                         {
@@ -354,7 +367,10 @@ namespace DalvoDex.overlay.core
             // Results that arrive before the broadcast starts are discarded.
             if (startTime <= DateTime.Now)
             {
-                statusResultList.Add(statusResult);
+                lock (statusResultList)
+                {
+                    statusResultList.Add(statusResult);
+                }
             }
         }
 
