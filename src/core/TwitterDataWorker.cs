@@ -204,9 +204,10 @@ namespace DalvoDex.overlay.core {
 
             List<TwitterStatus> workList = new List<TwitterStatus>();
             
-            // Hashtags are separated by single spaces. Matching is a case-sensitive substring
-            // test. An empty entry, from a double space or an empty tag, matches every post.
-            string[] tweetKey = realiveHistory.realiveInfo.liveMedia.HashTag.Split(' ');
+            // Hashtags are separated by spaces. Matching is a case-sensitive substring test.
+            // Empty entries, from a doubled or outer space, are dropped, since they would match
+            // every post.
+            string[] tweetKey = realiveHistory.realiveInfo.liveMedia.HashTag.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             TwitterStatusResult workStatusResult = new TwitterStatusResult();
             workStatusResult.RemainCount = statusResult.RemainCount;

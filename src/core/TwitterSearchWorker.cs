@@ -336,9 +336,9 @@ namespace DalvoDex.overlay.core
                         bool isExist = false;
                         foreach (RealiveProcessInfo proc in processList)
                         {
-                            // This is a substring test on the other process's hashtag string, so a
-                            // tag contained in a longer tag is kept as a search word.
-                            if (proc.realiveHistory.realiveInfo.liveMedia.HashTag.Contains(trimWord))
+                            // The word is kept only if another process has it as one of its own
+                            // space-separated tags.
+                            if (proc.realiveHistory.realiveInfo.liveMedia.HashTag.Split(' ').Contains(trimWord))
                             {
                                 isExist = true;
                                 break;
@@ -417,7 +417,7 @@ namespace DalvoDex.overlay.core
                         // keyword.
                         if (proc != procInfo)
                         {
-                            if (proc.realiveHistory.realiveInfo.liveMedia.HashTag.Contains(trimWord))
+                            if (proc.realiveHistory.realiveInfo.liveMedia.HashTag.Split(' ').Contains(trimWord))
                             {
                                 isExist = true;
                                 break;

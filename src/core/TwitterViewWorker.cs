@@ -308,9 +308,9 @@ namespace DalvoDex.overlay.core
 
             List<TwitterStatus> resultList = new List<TwitterStatus>();
 
-            // A post is kept if its text contains any hashtag word as a substring. An empty word
-            // from doubled spaces matches every post.
-            String[] hashtag = realiveHistory.realiveInfo.liveMedia.HashTag.Split(' ');
+            // A post is kept if its text contains any hashtag word as a substring. Empty words,
+            // from doubled or outer spaces, are dropped, since they would match every post.
+            String[] hashtag = realiveHistory.realiveInfo.liveMedia.HashTag.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             //取??られたツイ?ト?の情報の?データを更新する。
             TwitterStatusResult resultData = new TwitterStatusResult();
