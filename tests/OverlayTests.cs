@@ -88,5 +88,30 @@ namespace DalvoDex.overlay.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void TallCommentAvoidsBandInsideItsRows()
+		{
+			// A short comment scrolls on rows 10-30; a taller one entering over it from row 5
+			// covers those rows wholly and must go below.
+			CommentBackPositionList backPosList = new CommentBackPositionList( 640, 0, 480 );
+			RealiveComment shortOne = new RealiveComment( new OptionInfo(), null ) { Width = 200, Height = 20, Left = 400, Top = 10 };
+			backPosList.addCommentPosition( shortOne, 100 );
+			RealiveComment tall = new RealiveComment( new OptionInfo(), null ) { Width = 200, Height = 40, Left = 440 };
+			backPosList.setCommentHeightPos( tall, 100 );
+			Assert.True( tall.Top > 30, "placed at " + tall.Top );
+		}
+
+		[Fact]
+		public void SessionEndedBeforeStartEnds()
+		{
+			// As the engine does when the first thread dialog is cancelled: made, never started, ended.
+			RealiveInfo info = new RealiveInfo();
+			info.liveMedia.media = LiveMediaEnum.Twitter;
+			RealiveHistory history = new RealiveHistory { realiveInfo = info, optionInfo = new OptionInfo(), isRealive = true };
+			RealiveViewWorker worker = RealiveViewWorker.CreateWorker( history, Ui.Run( () => new TransForm() ), new IniFileInfo() );
+			worker.doEnd();
+			Assert.False( history.isRealive );
+		}
 	}
 }

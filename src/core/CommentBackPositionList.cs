@@ -49,12 +49,12 @@ namespace DalvoDex.overlay.core
 			comBack.Top = Top + MaxCommentBottom + 5;
 			comBack.Bottom = comBack.Top + com.Height;
 			int uz = comBack.Top;
+			int plusCount = 0;
 
 			while (comBack.Bottom < Bottom)
 			{
 				bool minFlag = true;
 				double collision = 0;
-				int plusCount = 0;
 
 				for (int i = BackPositions.Count - 1; i >= 0; i--)
 				{
@@ -72,7 +72,7 @@ namespace DalvoDex.overlay.core
 						int currentCollision2 = currentCollision(comBack, backPosition);
 						if (currentCollision2 > 0)
 						{
-							collision += currentCollision2 * 100 + ((10000 * checkedCollision) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
+							collision += currentCollision2 * 100 + ((10000.0 * currentCollision2) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 						}
 					}
 				}
@@ -143,7 +143,7 @@ namespace DalvoDex.overlay.core
 							int currentCollision2 = currentCollision(comBack, backPosition);
 							if (currentCollision2 > 0)
 							{
-								collision += currentCollision2 * 100 + ((10000 * checkedCollision) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
+								collision += currentCollision2 * 100 + ((10000.0 * currentCollision2) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 							}
 						}
 					}
@@ -201,7 +201,7 @@ namespace DalvoDex.overlay.core
 				}
 
 				// Crowding raises the half-step count by two; each clean placement lowers it by
-				// one.
+				// one, down to zero.
 				duplicateCount += 2;
 				ret = false;
 			}
@@ -209,7 +209,10 @@ namespace DalvoDex.overlay.core
 			{
 				com.Top = minTop;
 				MaxCommentBottom = com.Top + com.Height - Top;
-				duplicateCount--;
+				if (duplicateCount > 0)
+				{
+					duplicateCount--;
+				}
 			}
 
 			// Keeps the next start inside the area by wrapping past the bottom.
@@ -375,7 +378,8 @@ namespace DalvoDex.overlay.core
 		}
 
 		/// <summary>
-		/// True when either vertical edge of the comment lies inside the band, edges included.
+		/// True when either vertical edge of the comment lies inside the band, or the band lies
+		/// inside the comment, edges included.
 		/// </summary>
 		private bool checkVerticalPosition(CommentBackPosition comBack, CommentBackPosition backPosition)
 		{
@@ -386,6 +390,11 @@ namespace DalvoDex.overlay.core
 			}
 
 			if (comBack.Bottom >= backPosition.Top && comBack.Bottom <= backPosition.Bottom)
+			{
+				checkFlag = true;
+			}
+
+			if (backPosition.Top >= comBack.Top && backPosition.Top <= comBack.Bottom)
 			{
 				checkFlag = true;
 			}
@@ -430,6 +439,10 @@ namespace DalvoDex.overlay.core
 					checkVerticalFlag = true;
 				}
 				if (comBack.Bottom >= backPosition.Top && comBack.Bottom <= backPosition.Bottom)
+				{
+					checkVerticalFlag = true;
+				}
+				if (backPosition.Top >= comBack.Top && backPosition.Top <= comBack.Bottom)
 				{
 					checkVerticalFlag = true;
 				}

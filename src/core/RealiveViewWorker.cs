@@ -237,7 +237,9 @@ namespace DalvoDex.overlay.core
 				RealiveCommentBase.graphicsObj = null;
 			}//if
 
-			appWatcher.end();
+			if ( appWatcher != null ) {
+				appWatcher.end();
+			}//if
 		}
 
 
@@ -245,8 +247,8 @@ namespace DalvoDex.overlay.core
 		// 描画
 		public void view()
 		{
-			// 指定の時間が来るまでループ
-			while ( startTime > DateTime.Now ) {
+			// 指定の時間が来るまでループ (終了が来たら待たない)
+			while ( startTime > DateTime.Now && !TerminateFlg ) {
 				Thread.Sleep( viewtimer_interval );
 			}//while
 
@@ -258,7 +260,11 @@ namespace DalvoDex.overlay.core
 					beforeTime = DateTime.Now;
 
 					// コメントの位置を決める
-					commentPosition();
+					// Paint and resize on the form thread take the same lock. It is viewList's, not
+					// lockObj, which a subclass holds while it waits on the form thread.
+					lock ( viewList ) {
+						commentPosition();
+					}//lock
 
 					if ( TerminateFlg ) {
 						return;
@@ -453,10 +459,11 @@ namespace DalvoDex.overlay.core
 								}//if
 								
 								// A y position past the bottom wraps back up by one area height,
-								// and is clamped so that the comment stays inside the form.
+								// and at the top it is clamped to the bottom, so that the comment
+								// stays inside the form (the mirror of the bottom stacking below).
 								while ( ypos > backPosList.Bottom - (comment.Height+5) ) {
 									ypos -= ( backPosList.Bottom - backPosList.Top );
-									if ( ypos < backPosList.Bottom ) {
+									if ( ypos < backPosList.Top ) {
 										ypos = backPosList.Bottom - (comment.Height+5);
 									}//if
 								}//while
@@ -531,21 +538,24 @@ namespace DalvoDex.overlay.core
 
 		public void changeBackPositionSize( int width, int height )
 		{
-			if ( backPosList != null ) {
-				// When the form shrinks below the current lane area, lanes are rebuilt and
-				// comments laid out again. When it grows, the area is simply enlarged.
-				if ( backPosList.Bottom > height ) {
-					resizeCommentPosition();
+			// The lanes and the lists are shared with the drawing thread.
+			lock ( viewList ) {
+				if ( backPosList != null ) {
+					// When the form shrinks below the current lane area, lanes are rebuilt and
+					// comments laid out again. When it grows, the area is simply enlarged.
+					if ( backPosList.Bottom > height ) {
+						resizeCommentPosition();
+					}//if
+					else {
+						backPosList.Width = width;
+						backPosList.Top = 0;
+						backPosList.Bottom = height;
+					}//else
 				}//if
 				else {
-					backPosList.Width = width;
-					backPosList.Top = 0;
-					backPosList.Bottom = height;
+					resizeCommentPosition();
 				}//else
-			}//if
-			else {
-				resizeCommentPosition();
-			}//else
+			}//lock
 		}//changeBackPositionSize(..)
 
 
@@ -554,7 +564,6 @@ namespace DalvoDex.overlay.core
 		{
 			int xpos = 0;
 			int ypos = 0;
-			int xposIncrement;
 			int screenWidth;
 			int screenHeight = transForm.Height;
 			int width;
@@ -585,17 +594,10 @@ namespace DalvoDex.overlay.core
 
 				switch ( comment.viewMode ) {
 					case CommentViewMode.right2left:
-						if ( optionInfo.commentShadow ) {
-							interval = 0.15;
-						}
-						else {
-							interval = 0.125;
-						}
+						// The comment stays where it is; only the drawing thread moves it.
 						width = standard_width + comment.Width * 2;
 						speed = width / 8 * (float)(optionInfo.commentSpeed) / 100;
-						xposIncrement = (int)(width * interval/8 * (float)(optionInfo.commentSpeed) / 100);
-						xpos = (comment.Left - xposIncrement);
-						comment.Left = xpos;
+						xpos = comment.Left;
 
 						//コメント欄の大きさの変更に対応する。
 						backPosList.setCommentHeightPos( comment, speed );
@@ -659,45 +661,49 @@ namespace DalvoDex.overlay.core
 			SolidBrush brush,
 						blackBrush = new SolidBrush( Color.Black );
 
-			for ( int i = 0; i < viewList.Count; i++ ) {
-				RealiveComment label = viewList[ i ];
-				if ( !label.NGFlag && label.viewFlag && label.viewMode == CommentViewMode.right2left && label.Text != "" ) {
-					// Draws only labels whose rectangle overlaps the clip rectangle on both axes.
-					if ( ( ( label.Left >= e.ClipRectangle.Left && label.Left <= e.ClipRectangle.Right ) ||
-						   ( e.ClipRectangle.Left >= label.Left && e.ClipRectangle.Left <= label.Left + label.Width ) ) &&
-						 ( ( label.Top >= e.ClipRectangle.Top && label.Top <= e.ClipRectangle.Bottom ) ||
-						   ( e.ClipRectangle.Top >= label.Top && e.ClipRectangle.Top <= label.Top + label.Height )
-						 ) ) {
+			// The drawing thread adds and removes comments of viewList, so it is read under its lock.
+			lock ( viewList ) {
+				for ( int i = 0; i < viewList.Count; i++ ) {
+					RealiveComment label = viewList[ i ];
+					if ( !label.NGFlag && label.viewFlag && label.viewMode == CommentViewMode.right2left && label.Text != "" ) {
+						// Draws only labels whose rectangle overlaps the clip rectangle on both axes.
+						if ( ( ( label.Left >= e.ClipRectangle.Left && label.Left <= e.ClipRectangle.Right ) ||
+							   ( e.ClipRectangle.Left >= label.Left && e.ClipRectangle.Left <= label.Left + label.Width ) ) &&
+							 ( ( label.Top >= e.ClipRectangle.Top && label.Top <= e.ClipRectangle.Bottom ) ||
+							   ( e.ClipRectangle.Top >= label.Top && e.ClipRectangle.Top <= label.Top + label.Height )
+							 ) ) {
 							 
-						if ( optionInfo.commentShadow ) {
-							// The shadow is drawn 2 px down and right first, so the colored text
-							// lands on top of it.
-							e.Graphics.DrawString( label.Text, label.Font, blackBrush, label.Left + 2, label.Top + 2 );
-						}//if
+							if ( optionInfo.commentShadow ) {
+								// The shadow is drawn 2 px down and right first, so the colored text
+								// lands on top of it.
+								e.Graphics.DrawString( label.Text, label.Font, blackBrush, label.Left + 2, label.Top + 2 );
+							}//if
 
-						// A brush is created and disposed per label because each label can have
-						// its own color.
-						brush = new SolidBrush( label.ForeColor );
-						e.Graphics.DrawString( label.Text, label.Font, brush, label.Left, label.Top );
-						brush.Dispose();
-					}//if
-				}//if
-				else if ( !label.NGFlag && label.viewFlag && ( label.viewMode == CommentViewMode.topShift || label.viewMode == CommentViewMode.bottomShift ) && label.Text != "" ) {
-					if ( ( ( label.Left >= e.ClipRectangle.Left && label.Left <= e.ClipRectangle.Right ) ||
-					       ( e.ClipRectangle.Left >= label.Left && e.ClipRectangle.Left <= label.Left + label.Width ) ) &&
-					     ( ( label.Top >= e.ClipRectangle.Top && label.Top <= e.ClipRectangle.Bottom ) ||
-					       ( e.ClipRectangle.Top >= label.Top && e.ClipRectangle.Top <= label.Top + label.Height )
-					     ) ) {
-						if ( optionInfo.commentShadow ) {
-							e.Graphics.DrawString( label.Text, label.Font, blackBrush, label.Left + 2, label.Top + 2 );
+							// A brush is created and disposed per label because each label can have
+							// its own color.
+							brush = new SolidBrush( label.ForeColor );
+							e.Graphics.DrawString( label.Text, label.Font, brush, label.Left, label.Top );
+							brush.Dispose();
 						}//if
-
-						brush = new SolidBrush( label.ForeColor );
-						e.Graphics.DrawString( label.Text, label.Font, brush, label.Left, label.Top );
-						brush.Dispose();
 					}//if
-				}//else if
-			}//for
+					else if ( !label.NGFlag && label.viewFlag && ( label.viewMode == CommentViewMode.topShift || label.viewMode == CommentViewMode.bottomShift ) && label.Text != "" ) {
+						if ( ( ( label.Left >= e.ClipRectangle.Left && label.Left <= e.ClipRectangle.Right ) ||
+						       ( e.ClipRectangle.Left >= label.Left && e.ClipRectangle.Left <= label.Left + label.Width ) ) &&
+						     ( ( label.Top >= e.ClipRectangle.Top && label.Top <= e.ClipRectangle.Bottom ) ||
+						       ( e.ClipRectangle.Top >= label.Top && e.ClipRectangle.Top <= label.Top + label.Height )
+						     ) ) {
+							if ( optionInfo.commentShadow ) {
+								e.Graphics.DrawString( label.Text, label.Font, blackBrush, label.Left + 2, label.Top + 2 );
+							}//if
+
+							brush = new SolidBrush( label.ForeColor );
+							e.Graphics.DrawString( label.Text, label.Font, brush, label.Left, label.Top );
+							brush.Dispose();
+						}//if
+					}//else if
+				}//for
+			}//lock
+			blackBrush.Dispose();
 		}//LabelPaint(..)
 
 
@@ -706,19 +712,21 @@ namespace DalvoDex.overlay.core
 		/// </summary>
 		public void TransFormResize( object sender, System.EventArgs e )
 		{
-			if ( backPosList != null ) {
-				if ( transForm.Height < backPosList.Bottom ) {
-					resizeCommentPosition();
+			lock ( viewList ) {
+				if ( backPosList != null ) {
+					if ( transForm.Height < backPosList.Bottom ) {
+						resizeCommentPosition();
+					}//if
+					else {
+						backPosList.Width = transForm.Width;
+						backPosList.Top = 0;
+						backPosList.Bottom = transForm.Height;
+					}//else
 				}//if
 				else {
-					backPosList.Width = transForm.Width;
-					backPosList.Top = 0;
-					backPosList.Bottom = transForm.Height;
+					resizeCommentPosition();
 				}//else
-			}//if
-			else {
-				resizeCommentPosition();
-			}//else
+			}//lock
 
 			// Adjusts the stored form position after every resize, whichever branch ran above.
 			DalvoDex.overlay.utils.TransUtils.setDiffRectInfo( transForm, realiveHistory.realiveInfo.appInfo );//transFormの位置を調節

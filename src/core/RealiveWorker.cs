@@ -16,7 +16,8 @@ namespace DalvoDex.overlay.core {
     /// <summary>
     /// Base for the overlay session: run() fills commentList on the worker thread, view() moves
     /// comments from commentList into viewList on the comment thread, and LabelPaint draws
-    /// viewList. Both lists are plain Lists, so changes to them go through lockObj in view().
+    /// viewList. Both lists are plain Lists, so view(), LabelPaint and the resize handlers use
+    /// them under lockObj.
     /// </summary>
     public abstract class RealiveWorker {
         
@@ -372,8 +373,10 @@ namespace DalvoDex.overlay.core {
             }
 
             
-            // アプリ監視終了
-            appWatcher.end();
+            // アプリ監視終了 (開始されずに終了した場合は監視オブジェクトがない)
+            if (appWatcher != null) {
+                appWatcher.end();
+            }
         }
 
         /**
@@ -381,8 +384,9 @@ namespace DalvoDex.overlay.core {
          */
         public void view() {
             // Waits for the scheduled start, then ticks every 125 ms, or 150 ms when shadows are
-            // on. The tick length must match the .125/.15 step used in CommentPosition.
-            while (startTime > DateTime.Now) {
+            // on. The tick length must match the .125/.15 step used in CommentPosition. An end
+            // asked for before the start stops the wait.
+            while (startTime > DateTime.Now && !TerminateFlg) {
                 Thread.Sleep(viewtimer_interval);
             }
             beforeTime = DateTime.Now;
@@ -570,11 +574,11 @@ namespace DalvoDex.overlay.core {
                                     this.upStartTime = viewTime;
                                 }
                                 // If the next top slot would reach past the bottom, the row wraps.
-                                // When that still fails, the comment is pinned just above Bottom,
+                                // When that passes Top, the comment is pinned just above Bottom,
                                 // which leaves 5 px of gap.
                                 while (nTop > backPosList.Bottom - (comment.Height + 5)) {
                                     nTop -= (backPosList.Bottom - backPosList.Top);
-                                    if (nTop < backPosList.Bottom) 
+                                    if (nTop < backPosList.Top) 
                                         nTop = backPosList.Bottom - (comment.Height + 5);
                                 }
                                 if (!comment.viewTopShift) {
@@ -638,18 +642,20 @@ namespace DalvoDex.overlay.core {
          */
         public void TransFormResize(Object sender, EventArgs e) {
 
-            if (backPosList != null) {
-                // A form shorter than the current lanes needs a full rebuild and re-placement of
-                // the comments. A taller form only widens the lane bounds.
-                if (this.transForm.Height < backPosList.Bottom) {
+            lock (lockObj) {
+                if (backPosList != null) {
+                    // A form shorter than the current lanes needs a full rebuild and re-placement of
+                    // the comments. A taller form only widens the lane bounds.
+                    if (this.transForm.Height < backPosList.Bottom) {
+                        ResizeCommentPosition();
+                    }else{
+                        backPosList.Width = transForm.Width;
+                        backPosList.Top = 0;
+                        backPosList.Bottom = this.transForm.Height;
+                    }
+                } else {
                     ResizeCommentPosition();
-                }else{
-                    backPosList.Width = transForm.Width;
-                    backPosList.Top = 0;
-                    backPosList.Bottom = this.transForm.Height;
                 }
-            } else {
-                ResizeCommentPosition();
             }
 
             //デスクトップからの距離の保存
@@ -667,16 +673,18 @@ namespace DalvoDex.overlay.core {
         }
 
         public void changeBackPositionSize(int width, int height) {
-            if (backPosList != null) {
-                if (backPosList.Bottom > height) {
-                    ResizeCommentPosition();
+            lock (lockObj) {
+                if (backPosList != null) {
+                    if (backPosList.Bottom > height) {
+                        ResizeCommentPosition();
+                    } else {
+                        backPosList.Width = width;
+                        backPosList.Top = 0;
+                        backPosList.Bottom = height;
+                    }
                 } else {
-                    backPosList.Width = width;
-                    backPosList.Top = 0;
-                    backPosList.Bottom = height;
+                    ResizeCommentPosition();
                 }
-            } else {
-                ResizeCommentPosition();
             }
         }
 
@@ -689,7 +697,7 @@ namespace DalvoDex.overlay.core {
             int nWidth = 0;
             int nViewWidth = 0;
 
-            double range, speed;
+            double range;
 
             // Returns without doing anything once the session is ending.
             if (TerminateFlg) {
@@ -711,21 +719,13 @@ namespace DalvoDex.overlay.core {
                 switch (viewComment.viewMode) {
                     case CommentViewMode.Scroll:
 
-                        //移動距離：(基準幅 ＋ コメント幅×2) × インターバル秒 / 表示時間
-
-                        if (this.optionInfo.commentShadow) {
-                            speed = .15d;
-                        } else {
-                            speed = .125d;
-                        }
+                        // The comment stays where it is; only CommentPosition moves it.
                         nViewWidth = standard_width + viewComment.Width * 2;
                         // Same integer-first pixels-per-second value as in CommentPosition, so the
                         // re-added comments use lane widths that match the ones placed there.
                         double workWidth = (nViewWidth / scroll_viewtime) * (float)optionInfo.commentSpeed / 100f;
-                        nViewWidth = (int)((nViewWidth * speed / scroll_viewtime) * optionInfo.commentSpeed / 100);
 
-                        nLeft = viewComment.Left - nViewWidth;
-                        viewComment.Left = nLeft;
+                        nLeft = viewComment.Left;
                         backPosList.setCommentHeightPos(viewComment, workWidth);
                         backPosList.addCommentPosition(viewComment, workWidth);
                         if (nLeft + viewComment.Width < 0) {
@@ -763,46 +763,48 @@ namespace DalvoDex.overlay.core {
         public void LabelPaint(PaintEventArgs e) {
 
             SolidBrush brush;
-            // shadowBrush is never disposed here, while each text brush is disposed right after it
-            // is used.
+            // shadowBrush is disposed at the end, each text brush right after it is used.
             SolidBrush shadowBrush = new SolidBrush(Color.Black);
             
-            for (int i = 0; i < viewList.Count; i++ ) {
-                RealiveComment comment = viewList[i];
-                if (!comment.NGFlag && comment.viewFlag && comment.viewMode == CommentViewMode.Scroll &&
-                    comment.Text != "") {
-                        // Draws only comments whose top-left corner or extent overlaps the clip
-                        // rectangle on both axes. The shadow is drawn 2 px down and to the right,
-                        // under the text.
+            // The comment thread changes viewList under lockObj, so it is read under it too.
+            lock (lockObj) {
+                for (int i = 0; i < viewList.Count; i++ ) {
+                    RealiveComment comment = viewList[i];
+                    if (!comment.NGFlag && comment.viewFlag && comment.viewMode == CommentViewMode.Scroll &&
+                        comment.Text != "") {
+                            // Draws only comments whose top-left corner or extent overlaps the clip
+                            // rectangle on both axes. The shadow is drawn 2 px down and to the right,
+                            // under the text.
+                            if ((comment.Left >= e.ClipRectangle.Left && comment.Left <= e.ClipRectangle.Right ||
+                                e.ClipRectangle.Left >= comment.Left && e.ClipRectangle.Left <= (comment.Left + comment.Width)) &&
+                                (comment.Top >= e.ClipRectangle.Top && comment.Top <= e.ClipRectangle.Bottom ||
+                                e.ClipRectangle.Top >= comment.Top && e.ClipRectangle.Top <= (comment.Top + comment.Height))) {
+                                if (optionInfo.commentShadow) {
+                                    e.Graphics.DrawString(comment.Text, comment.Font, shadowBrush, comment.Left + 2, comment.Top + 2);
+                                }
+                                brush = new SolidBrush(comment.ForeColor);
+                                e.Graphics.DrawString(comment.Text, comment.Font, brush, comment.Left, comment.Top);
+                                brush.Dispose();
+                            }
+                    
+                    } else if (!comment.NGFlag && comment.viewFlag &&
+                        (comment.viewMode == CommentViewMode.Top || comment.viewMode == CommentViewMode.Bottom) &&
+                        comment.Text != "") {
                         if ((comment.Left >= e.ClipRectangle.Left && comment.Left <= e.ClipRectangle.Right ||
-                            e.ClipRectangle.Left >= comment.Left && e.ClipRectangle.Left <= (comment.Left + comment.Width)) &&
-                            (comment.Top >= e.ClipRectangle.Top && comment.Top <= e.ClipRectangle.Bottom ||
-                            e.ClipRectangle.Top >= comment.Top && e.ClipRectangle.Top <= (comment.Top + comment.Height))) {
+                                e.ClipRectangle.Left >= comment.Left && e.ClipRectangle.Left <= (comment.Left + comment.Width)) &&
+                                (comment.Top >= e.ClipRectangle.Top && comment.Top <= e.ClipRectangle.Bottom ||
+                                e.ClipRectangle.Top >= comment.Top && e.ClipRectangle.Top <= (comment.Top + comment.Height))) {
                             if (optionInfo.commentShadow) {
-                                e.Graphics.DrawString(comment.Text, comment.Font, shadowBrush, comment.Left + 2, comment.Top + 2);
+                                e.Graphics.DrawString(comment.Text, comment.Font, shadowBrush, comment.Left +2, comment.Top + 2);
                             }
                             brush = new SolidBrush(comment.ForeColor);
-                            e.Graphics.DrawString(comment.Text, comment.Font, brush, comment.Left, comment.Top);
+                            e.Graphics.DrawString(comment.Text, comment.Font, brush, comment.Left , comment.Top);
                             brush.Dispose();
                         }
-                    
-                } else if (!comment.NGFlag && comment.viewFlag &&
-                    (comment.viewMode == CommentViewMode.Top || comment.viewMode == CommentViewMode.Bottom) &&
-                    comment.Text != "") {
-                    if ((comment.Left >= e.ClipRectangle.Left && comment.Left <= e.ClipRectangle.Right ||
-                            e.ClipRectangle.Left >= comment.Left && e.ClipRectangle.Left <= (comment.Left + comment.Width)) &&
-                            (comment.Top >= e.ClipRectangle.Top && comment.Top <= e.ClipRectangle.Bottom ||
-                            e.ClipRectangle.Top >= comment.Top && e.ClipRectangle.Top <= (comment.Top + comment.Height))) {
-                        if (optionInfo.commentShadow) {
-                            e.Graphics.DrawString(comment.Text, comment.Font, shadowBrush, comment.Left +2, comment.Top + 2);
-                        }
-                        brush = new SolidBrush(comment.ForeColor);
-                        e.Graphics.DrawString(comment.Text, comment.Font, brush, comment.Left , comment.Top);
-                        brush.Dispose();
                     }
                 }
             }
-
+            shadowBrush.Dispose();
         }
 
         /**
