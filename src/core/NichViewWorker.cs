@@ -242,7 +242,7 @@ namespace DalvoDex.overlay.core
             {
             }
 
-            while (startTime > DateTime.Now)
+            while (startTime > DateTime.Now && !TerminateFlg)
             {
                 Thread.Sleep(1000);
             }
@@ -296,7 +296,11 @@ namespace DalvoDex.overlay.core
                                     {
                                         if (!penaltyList.checkCommentNGCheck(nichComment))
                                         {
-                                            commentList.Add(nichComment);
+                                            // The drawing thread takes from commentList under viewList's lock.
+                                            lock (viewList)
+                                            {
+                                                commentList.Add(nichComment);
+                                            }
 
                                             initList.Add(nichComment);
 
@@ -757,18 +761,22 @@ namespace DalvoDex.overlay.core
         /// </summary>
         public override void NGReset()
         {
-            foreach (RealiveComment rc in viewList)
+            // The drawing thread changes viewList under its lock.
+            lock (viewList)
             {
-                rc.NGFlag = false;
-                NichComment ndc = (NichComment)rc;
-                ArticleInfo ai = ndc.articleInfo;
-                if (NGUtils.ngCheck2ch(realiveHistory, ai))
-                {
-                    rc.NGFlag = true;
-                }
-                else
+                foreach (RealiveComment rc in viewList)
                 {
                     rc.NGFlag = false;
+                    NichComment ndc = (NichComment)rc;
+                    ArticleInfo ai = ndc.articleInfo;
+                    if (NGUtils.ngCheck2ch(realiveHistory, ai))
+                    {
+                        rc.NGFlag = true;
+                    }
+                    else
+                    {
+                        rc.NGFlag = false;
+                    }
                 }
             }
         }

@@ -66,7 +66,7 @@ namespace DalvoDex.overlay.core
             {
             }
 
-            while (startTime > DateTime.Now)
+            while (startTime > DateTime.Now && !TerminateFlg)
             {
                 System.Threading.Thread.Sleep(1000);
                 Application.DoEvents();
@@ -115,7 +115,11 @@ namespace DalvoDex.overlay.core
                                 {
                                     if (!penaltyList.checkCommentNGCheck(nicoComment))
                                     {
-                                        commentList.Add(nicoComment);
+                                        // The drawing thread takes from commentList under viewList's lock.
+                                        lock (viewList)
+                                        {
+                                            commentList.Add(nicoComment);
+                                        }
                                         initList.Add(nicoComment);
 
                                         graphViewCommentList.Add(nicoComment);
@@ -274,17 +278,21 @@ namespace DalvoDex.overlay.core
         /// </summary>
         public override void NGReset()
         {
-            foreach (RealiveComment rc in viewList)
+            // The drawing thread changes viewList under its lock.
+            lock (viewList)
             {
-                rc.NGFlag = false;
-                NicoComment ndc = (NicoComment)rc;
-                if (NGUtils.ngCheckNicoJk(realiveHistory, ndc.liveComment))
-                {
-                    rc.NGFlag = true;
-                }
-                else
+                foreach (RealiveComment rc in viewList)
                 {
                     rc.NGFlag = false;
+                    NicoComment ndc = (NicoComment)rc;
+                    if (NGUtils.ngCheckNicoJk(realiveHistory, ndc.liveComment))
+                    {
+                        rc.NGFlag = true;
+                    }
+                    else
+                    {
+                        rc.NGFlag = false;
+                    }
                 }
             }
         }

@@ -60,7 +60,7 @@ namespace DalvoDex.overlay.core
             }
 
             //放送前の場合、スレ?ドがとま?ない。
-            while (startTime > DateTime.Now)
+            while (startTime > DateTime.Now && !TerminateFlg)
             {
                 lock (statusResultList)
                 {
@@ -125,7 +125,11 @@ namespace DalvoDex.overlay.core
                                         if (!penaltyList.checkCommentNGCheck(comment))
                                         {
                                             initList.Add(comment);
-                                            commentList.Add(comment);
+                                            // The drawing thread takes from commentList under viewList's lock.
+                                            lock (viewList)
+                                            {
+                                                commentList.Add(comment);
+                                            }
                                             graphViewCommentList.Add(comment);
                                             // Posts are inserted at the front, so the list box
                                             // receives them in reverse order of the result.
@@ -378,17 +382,21 @@ namespace DalvoDex.overlay.core
         /// NG情報のリセット
         /// </summary>
         public override void NGReset() {
-            foreach (RealiveComment comment in viewList)
+            // The drawing thread changes viewList under its lock.
+            lock (viewList)
             {
-                comment.NGFlag = false;
-                TwitterComment tComment = (TwitterComment)comment;
-                if (DalvoDex.overlay.utils.NGUtils.ngCheckTwitter(realiveHistory, tComment.status))
-                {
-                    comment.NGFlag = true;
-                }
-                else
+                foreach (RealiveComment comment in viewList)
                 {
                     comment.NGFlag = false;
+                    TwitterComment tComment = (TwitterComment)comment;
+                    if (DalvoDex.overlay.utils.NGUtils.ngCheckTwitter(realiveHistory, tComment.status))
+                    {
+                        comment.NGFlag = true;
+                    }
+                    else
+                    {
+                        comment.NGFlag = false;
+                    }
                 }
             }
         }
