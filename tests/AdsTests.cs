@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -78,6 +79,20 @@ public class AdsTests
         });
     }
 
+    [Fact]
+    public void RefusedScheduleLeavesAdPickWorking()
+    {
+        ThroughProxy(queries =>
+        {
+            // The schedule server answers the hourly fetch with a non-success status.
+            var worker = new AdsenseWorker();
+            worker.init();
+            Ui.Until(() => queries.Contains("tclist"), "the schedule was not asked for");
+            worker.end();
+            Assert.Null(worker.select());
+        });
+    }
+
     // Runs the body with the ad servers reached through ServeProxy, which records the searches.
     private static void ThroughProxy(Action<List<string>> body)
     {
@@ -101,7 +116,8 @@ public class AdsTests
         }
     }
 
-    // A minimal proxy: keywords.xml holds one keyword, amazon.php queries are recorded.
+    // A minimal proxy: keywords.xml holds one keyword, amazon.php queries are recorded, tclist.php
+    // refuses.
     private static void ServeProxy(TcpListener listener, List<string> queries)
     {
         try
@@ -128,6 +144,13 @@ public class AdsTests
                     {
                         lock (queries) queries.Add(uri.Query.TrimStart('?'));
                         body = "<ItemSearchResponse><Items></Items></ItemSearchResponse>";
+                    }
+                    else if (uri.AbsolutePath == "/tclist.php")
+                    {
+                        int length = int.Parse(Regex.Match(head.ToString(), @"Content-Length: (\d+)").Groups[1].Value);
+                        for (int i = 0; i < length; i++) stream.ReadByte();
+                        lock (queries) queries.Add("tclist");
+                        body = "{\"status\":\"error\",\"scheduleList\":[{\"title\":\"t\",\"url\":\"http://x/\",\"content\":\"c\"}]}";
                     }
                     byte[] data = Encoding.UTF8.GetBytes(body);
                     byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=utf-8\r\n"

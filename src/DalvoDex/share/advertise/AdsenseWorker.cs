@@ -217,20 +217,21 @@ namespace DalvoDex.share.advertise
                 req.ContentType = "application/x-www-form-urlencoded";
                 req.ContentLength = data.Length;
 
-                Stream newStream = req.GetRequestStream();
-                newStream.Write(data, 0, data.Length);
-                newStream.Close();
+                using (Stream newStream = req.GetRequestStream())
+                {
+                    newStream.Write(data, 0, data.Length);
+                }
 
                 WebResponse response = req.GetResponse();
                 stream = response.GetResponseStream();
 
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(JsonAdsenseList));
-                // A failed or non-success response replaces the previous schedule, and in that
-                // case countList is left unset.
-                jsonObj = (JsonAdsenseList)serializer.ReadObject(stream);
-                if (jsonObj != null && jsonObj.status.Equals("success"))
+                // Only a success response replaces the previous schedule, once its counts are set.
+                JsonAdsenseList obj = (JsonAdsenseList)serializer.ReadObject(stream);
+                if (obj != null && obj.status.Equals("success"))
                 {
-                    jsonObj.init();
+                    obj.init();
+                    jsonObj = obj;
                 }
             }
             finally
@@ -275,6 +276,8 @@ namespace DalvoDex.share.advertise
                 }
                 catch (System.Exception)
                 {
+                    // 取得に失敗した場合は次のループで再取得する
+                    time = -1;
                 }
 
                 //60秒待つ
@@ -550,6 +553,11 @@ namespace DalvoDex.share.advertise
                         if (str1.Length > 1)
                         {
                             searchWordsList[i] = str1;
+                        }
+                        else
+                        {
+                            // 残りが1文字以下でも元のワードは検索しない
+                            searchWordsList[i] = "";
                         }
                         if (str2.Length > 1)
                         {
