@@ -187,8 +187,7 @@ namespace DalvoDex.overlay
         }
 
         /// <summary>
-        /// Empties only the HTML view. count and the YouTube ListView stay as they are, so
-        /// commentCount no longer matches what is shown.
+        /// Empties the HTML view and the YouTube ListView, and resets count to match.
         /// </summary>
         public void clear()
         {
@@ -202,6 +201,8 @@ namespace DalvoDex.overlay
                 IHTMLDOMNode child = ( children.item( 0 ) as IHTMLDOMNode );
                 contents.removeChild( child );
             }
+            lstStackComment.Items.Clear();
+            this.count = 0;
         }
 
         public void setPauseButtonCaption( string stTitle )
@@ -265,8 +266,10 @@ namespace DalvoDex.overlay
                 for( int index = 0; index < commentStack.Count; index++ ) {
                     RealiveComment realiveComment = commentStack[index];
                     
-                    // Unlike the resume path, this flushes the stack without checking NGFlag, so
-                    // flagged comments are shown here.
+                    // As on the resume path, flagged comments are not shown.
+                    if( realiveComment.NGFlag ) { // NG対象は表示しない
+                        continue;
+                    }
                     if( commentCount >= optionInfo.realive.CommentListboxLimit ) {
                         if( realiveInfo.liveMedia.media == LiveMediaEnum.YOUTUBE ) {
                             remove( commentCount - 1 );
@@ -341,21 +344,20 @@ namespace DalvoDex.overlay
                         
                         ListViewItem item = lstStackComment.Items[cnt];
                         
-                        // Every tag is cast to NicoComment even though add stores a
-                        // RealiveComment. An item that is not a NicoComment gives null here, and
-                        // the NGFlag read on the next line then throws.
-                        NicoComment nicoComment = item.Tag as NicoComment;
+                        // add stores a RealiveComment in every tag, so the rule is checked against
+                        // its poster and text.
+                        RealiveComment realiveComment = ( RealiveComment )item.Tag;
                         // Items already flagged are dropped on every check, whatever ngInfo says.
                         // After a removal cnt is stepped back, because the next item has shifted
                         // into the same index.
-                        if( ( ( RealiveCommentBase )nicoComment ).NGFlag ) {
+                        if( ( ( RealiveCommentBase )realiveComment ).NGFlag ) {
                             remove( cnt );
                             cnt --;
                             continue;
                         }
                         
-                        if( NGUtils.ngCheckNicoJk( nicoComment.liveComment, ngInfo ) ) {
-                            ( ( RealiveCommentBase )nicoComment ).NGFlag = true;
+                        if( NGUtils.ngCheck( ngInfo, realiveComment.userId, realiveComment.comment ) ) {
+                            ( ( RealiveCommentBase )realiveComment ).NGFlag = true;
                             remove( cnt );
                             cnt --;
                         }

@@ -241,9 +241,9 @@ namespace DalvoDex.overlay
             numAACharCount.Value = optionInfo.realive.LeastAACharCount;
             // NG情報の設定
             lstNGList.Items.Clear();
-            // The count of entries at open is recorded here and handed to NGBox. setOptionInfo
-            // uses it as the boundary between entries the user saw and entries added while the
-            // dialog was open.
+            // The count of entries at open is recorded here and handed to NGBox, which takes it as
+            // the boundary between entries the user saw and entries added while the dialog was
+            // open.
             openNgCount = realiveHistory.ngList.Count;
             for (int i = 0; i < openNgCount; i++)
             {
@@ -416,11 +416,11 @@ namespace DalvoDex.overlay
             }
             // 以前からあり、現在NGリストにないのに、当初より、ペナルティアウトしているものは残す
             realiveHistory.ngList = update_ng_list;
-            // Only entries beyond the count loaded at open are re-added, and only those flagged
-            // isPenultyOut. These are entries appended to realiveHistory.ngList while the dialog
-            // was open, which were never shown in the list view. Without this loop, replacing the
-            // list with the list-view contents would drop them.
-            for (int i = openNgCount; i < before_ng_list.Count; i++)
+            // Every entry flagged isPenultyOut is re-added when it is no longer in the list: those
+            // loaded at open and removed by the user, and those appended to realiveHistory.ngList
+            // while the dialog was open, which were never shown in the list view. Without this
+            // loop, replacing the list with the list-view contents would drop them.
+            for (int i = 0; i < before_ng_list.Count; i++)
             {
                 NGInfo pena_out_ng = before_ng_list[i];
                 if (pena_out_ng.isPenultyOut && !realiveHistory.ngList.Contains(pena_out_ng))
@@ -493,6 +493,7 @@ namespace DalvoDex.overlay
                 // ngModifyFlg is exposed to the caller, which reads it after the dialog closes.
                 ngModifyFlg = true;
             }
+            nGBox.Dispose();
         }
 
         /// <summary>
@@ -540,6 +541,7 @@ namespace DalvoDex.overlay
                 item_info.Tag = nGBox.ngInfo;
                 ngModifyFlg = true;
             }
+            nGBox.Dispose();
         }
 
         /// <summary>

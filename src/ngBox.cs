@@ -113,7 +113,8 @@ namespace DalvoDex.overlay {
 					this.ngInfo.ngType = NGInfoType.COMMENT;
 					break;
 			}
-			this.ngInfo.text = this.txtNGText.Text;
+			// validate compares the trimmed text, so the trimmed text is stored.
+			this.ngInfo.text = this.txtNGText.Text.Trim();
 			this.ngInfo.isRegExp = this.chkRegExp.Checked;
 		}
 
