@@ -1,13 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DalvoDex.overlay.core;
 using DalvoDex.overlay.data;
+using DalvoDex.overlay.lib.data;
 using DalvoDex.overlay.message;
+using DalvoDex.overlay.pipe;
+using DalvoDex.overlay.view.form;
 using Quarivex.lib.lib2ch;
 using Xunit;
 
@@ -97,5 +104,94 @@ public class MessageTests
             Assert.All(threads, t => Assert.Equal(ui.ManagedThreadId, t));
         }
         finally { worker.doEnd(); }
+    }
+
+    [Serializable]
+    public class OtherEndMessage : RealiveEndMessage { }
+
+    [Fact]
+    public void PortTakesOnlyTheProgramsMessageTypes()
+    {
+        var form = Ui.Run(() => new Form());
+        int port = Ui.FreePort();
+        var worker = new RealiveMessageWorker(form, port);
+        var got = new List<RealiveMessage>();
+        worker.onRealiveEnd = m => got.Add(m);
+        worker.onCommandLine = m => got.Add(m);
+        worker.onOptionModify = m => got.Add(m);
+        worker.doStart();
+        try
+        {
+            Thread.Sleep(500);
+            new OtherEndMessage { tcpPort = 1 }.sendTcp(port);
+            new RealiveCommandLineMessage { args = new[] { "s.xml" } }.sendTcp(port);
+            new OptionModifyMessage { optionInfo = new OptionInfo { normalSize = 30 } }.sendTcp(port);
+            new RealiveEndMessage { tcpPort = 2 }.sendTcp(port);
+            Ui.Until(() => got.Count >= 3, "messages arrived");
+            Thread.Sleep(300);
+            Assert.Equal(new[] { "s.xml" }, Assert.IsType<RealiveCommandLineMessage>(got[0]).args);
+            Assert.Equal(30, Assert.IsType<OptionModifyMessage>(got[1]).optionInfo.normalSize);
+            Assert.Equal(2, Assert.IsType<RealiveEndMessage>(got[2]).tcpPort);
+            Assert.Equal(3, got.Count);
+        }
+        finally { worker.doEnd(); }
+    }
+
+    [Fact]
+    public void PipeStringArrivingInChunksIsReadWhole()
+    {
+        using (var server = new AnonymousPipeServerStream(PipeDirection.Out))
+        using (var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle))
+        {
+            byte[] body = Encoding.Unicode.GetBytes("実況のコメント");
+            var writer = new Thread(() =>
+            {
+                server.Write(new byte[] { 0, (byte)body.Length }, 0, 2);
+                server.Write(body, 0, 6);
+                Thread.Sleep(300);
+                server.Write(body, 6, body.Length - 6);
+            });
+            writer.Start();
+            string text = new StreamString(client).ReadString();
+            writer.Join();
+            Assert.Equal("実況のコメント", text);
+        }
+    }
+
+    [Fact]
+    public void ControllerClosesAndEndsSessionsWithoutAppInfoOrLiveHelper()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        // OnLoad starts a windowless session (no helper process) locked on to /bin/true.
+        string file = Path.Combine(dir, "session.xml");
+        File.WriteAllText(file, "<RealiveInfo><RealiveName>boot</RealiveName><appInfo><appPath>/bin/true</appPath></appInfo>" +
+            "<realiveRunMode>TCENGINE</realiveRunMode></RealiveInfo>");
+        var ini = new IniFileInfo { mainTcpPort = Ui.FreePort() };
+        var options = new OptionInfo();
+        options.realive.LiveCommentPath = dir;
+        var form = Ui.Run(() => new RealiveMainForm(ini, options, new[] { file }));
+        var list = form.processList.processList;
+        Func<string, RealiveInfo, int, RealiveProcessInfo> entry = (id, info, port) =>
+            new RealiveProcessInfo(new RealiveHistory { historyId = id, realiveInfo = info }) { tcpPort = port };
+        var locked = new RealiveInfo();
+        locked.appInfo.lockOnInfo = new LockOnInfo { LockOnProcess = Process.Start("/bin/true") };
+        int portA = Ui.FreePort();
+        RealiveProcessInfo a = entry("a", locked, portA), noApp = entry("b", new RealiveInfo { appInfo = null }, Ui.FreePort());
+        form.Invoke(new Action(() => list.AddRange(new[] { a, noApp })));
+
+        // The locked-on session's engine ends while another session has no application info.
+        new RealiveEndMessage { tcpPort = portA }.sendTcp(ini.mainTcpPort);
+        Ui.Until(() => !form.processList.processList.Contains(a), "ended session removed");
+
+        // Shutdown: a helper that takes the end message but exits before the timeout, beside sessions with no helper.
+        int portC = Ui.FreePort();
+        var helperPort = Ui.Listen(portC);
+        var c = entry("c", new RealiveInfo(), portC);
+        c.realiveProcess = Process.Start("sleep", "1");
+        form.Invoke(new Action(() => list.Add(c)));
+        try { form.Invoke(new Action(() => form.processList.allEnd())); }
+        finally { helperPort.Stop(); }
+        Assert.Empty(list);
     }
 }

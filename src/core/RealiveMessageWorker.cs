@@ -8,6 +8,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
@@ -159,22 +160,36 @@ namespace DalvoDex.overlay.core
 			{
 				try
 				{
-					int messageCnt = this.messageList.Count;
+					int messageCnt;
+					lock (this.messageList)
+					{
+						messageCnt = this.messageList.Count;
+					}
 
 					while (messageCnt > 0)
 					{
 						try
 						{
-							RealiveMessage message = this.messageList[0];
+							RealiveMessage message;
+							lock (this.messageList)
+							{
+								message = this.messageList[0];
+							}
 							this.runMessage(message);
 						}
 						catch
 						{
-							this.errorMessageList.Add(this.messageList[0]);
+							lock (this.messageList)
+							{
+								this.errorMessageList.Add(this.messageList[0]);
+							}
 						}
 						finally
 						{
-							this.messageList.RemoveAt(0);
+							lock (this.messageList)
+							{
+								this.messageList.RemoveAt(0);
+							}
 							messageCnt--;
 						}
 					}
@@ -206,7 +221,10 @@ namespace DalvoDex.overlay.core
 						if (remoteObject.Counter == 0)
 						{
 							RealiveMessage message = remoteObject.realiveMessage;
-							this.messageList.Add(message);
+							lock (this.messageList)
+							{
+								this.messageList.Add(message);
+							}
 							remoteObject.Counter++;
 						}
 					}
@@ -273,8 +291,12 @@ namespace DalvoDex.overlay.core
 					memoryStream.Seek(0, SeekOrigin.Begin);
 
 					BinaryFormatter binFomatter = new BinaryFormatter();
+					binFomatter.Binder = new MessageBinder();
 					RealiveMessage message = (RealiveMessage)binFomatter.Deserialize(memoryStream);
-					messageList.Add(message);
+					lock (messageList)
+					{
+						messageList.Add(message);
+					}
 				}
 				catch (Exception)
 				{
@@ -551,7 +573,10 @@ namespace DalvoDex.overlay.core
 
 		public void add(RealiveMessage message)
 		{
-			this.messageList.Add(message);
+			lock (this.messageList)
+			{
+				this.messageList.Add(message);
+			}
 		}
 
 		public bool wmCopyDataMessage(ref System.Windows.Forms.Message message)
@@ -570,9 +595,13 @@ namespace DalvoDex.overlay.core
 			{
 				ms = new MemoryStream(pBytes);
 				BinaryFormatter binFomatter = new BinaryFormatter();
+				binFomatter.Binder = new MessageBinder();
 				RealiveMessage msg = (RealiveMessage)binFomatter.Deserialize(ms);
 
-				this.messageList.Add(msg);
+				lock (this.messageList)
+				{
+					this.messageList.Add(msg);
+				}
 			}
 			finally
 			{
@@ -583,6 +612,48 @@ namespace DalvoDex.overlay.core
 			}
 
 			return retBool;
+		}
+
+		/// <summary>
+		/// メッセージを組み立てる型だけを通す：このプログラムの型と、それらが持つ基本型・文字列・日時・列挙・配列・
+		/// ジェネリックコレクション。それ以外の型は拒否する。
+		/// </summary>
+		private class MessageBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName, true);
+				if (!isMessageType(type))
+				{
+					throw new SerializationException(typeName + " is not a message type");
+				}
+				return type;
+			}
+
+			private static bool isMessageType(Type type)
+			{
+				if (type.IsArray)
+				{
+					return isMessageType(type.GetElementType());
+				}
+				if (type.IsGenericType)
+				{
+					if (type.Assembly != typeof(object).Assembly || type.Namespace != "System.Collections.Generic")
+					{
+						return false;
+					}
+					foreach (Type argType in type.GetGenericArguments())
+					{
+						if (!isMessageType(argType))
+						{
+							return false;
+						}
+					}
+					return true;
+				}
+				return type.Assembly == typeof(RealiveMessage).Assembly || type.IsPrimitive || type.IsEnum
+					|| type == typeof(string) || type == typeof(DateTime) || type == typeof(decimal);
+			}
 		}
 	}
 }

@@ -182,7 +182,8 @@ namespace DalvoDex.overlay.data
 			{
 				if (!realiveProcessInfo.realiveHistory.historyId.Equals(realiveHistory.historyId))
                 {
-					LockOnInfo lockOnInfo = realiveProcessInfo.realiveHistory.realiveInfo.appInfo.lockOnInfo;
+					ApplicationInfo appInfo = realiveProcessInfo.realiveHistory.realiveInfo.appInfo;
+					LockOnInfo lockOnInfo = appInfo != null ? appInfo.lockOnInfo : null;
                     if (lockOnInfo != null && lockOnInfo.LockOnProcess != null)
                     {
 						if (realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.Id == lockOnInfo.LockOnProcess.Id)
@@ -235,9 +236,9 @@ namespace DalvoDex.overlay.data
 			for (int i = 0; i < processList.Count; i++)
 			{
 				RealiveProcessInfo realiveProcessInfo = processList[i];
-				// Already exited helpers are dropped straight away; the index is stepped back
-				// because the list shrank.
-				if (realiveProcessInfo.realiveProcess.HasExited)
+				// Sessions with no helper process, or whose helper already exited, are dropped
+				// straight away; the index is stepped back because the list shrank.
+				if (realiveProcessInfo.realiveProcess == null || realiveProcessInfo.realiveProcess.HasExited)
 				{
 					processList.Remove(realiveProcessInfo);
 					if (realiveProcessInfo.realiveDataWorker != null)
@@ -265,7 +266,13 @@ namespace DalvoDex.overlay.data
 					for (int i = 0; i < processList.Count; i++)
 					{
 						RealiveProcessInfo realiveProcessInfo = processList[i];
-						realiveProcessInfo.realiveProcess.Kill();
+						// A helper that is missing or has exited meanwhile cannot be killed; its entry
+						// is still closed.
+						try
+						{
+							realiveProcessInfo.realiveProcess.Kill();
+						}
+						catch { }
 						closeRealiveProcess(realiveProcessInfo.realiveHistory);
 					}
 				}

@@ -26,7 +26,14 @@ namespace DalvoDex.overlay.pipe
 			len = ioStream.ReadByte() * 256;
 			len += ioStream.ReadByte();
 			byte[] inBuffer = new byte[len];
-			ioStream.Read(inBuffer, 0, len);
+			// A long string may arrive in several chunks: read until the count is filled.
+			int readLen = 0;
+			while (readLen < len)
+			{
+				int n = ioStream.Read(inBuffer, readLen, len - readLen);
+				if (n == 0) break;
+				readLen += n;
+			}
 
 			return streamEncoding.GetString(inBuffer);
 		}
