@@ -184,12 +184,13 @@ public class MessageTests
         new RealiveEndMessage { tcpPort = portA }.sendTcp(ini.mainTcpPort);
         Ui.Until(() => !form.processList.processList.Contains(a), "ended session removed");
 
-        // Shutdown: a helper that takes the end message but exits before the timeout, beside sessions with no helper.
+        // Settings and shutdown: a helper that takes messages but exits before the timeout, beside sessions with no helper.
         int portC = Ui.FreePort();
         var helperPort = Ui.Listen(portC);
         var c = entry("c", new RealiveInfo(), portC);
         c.realiveProcess = Process.Start("sleep", "1");
         form.Invoke(new Action(() => list.Add(c)));
+        form.Invoke(new Action(() => form.processList.sendOptionInfo(options)));
         try { form.Invoke(new Action(() => form.processList.allEnd())); }
         finally { helperPort.Stop(); }
         Assert.Empty(list);

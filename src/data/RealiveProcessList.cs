@@ -286,6 +286,11 @@ namespace DalvoDex.overlay.data
 		{
 			foreach (RealiveProcessInfo realiveProcessInfo in processList)
 			{
+				// A session with no helper process has no port to tell.
+				if (realiveProcessInfo.realiveProcess == null)
+				{
+					continue;
+				}
 				OptionModifyMessage optionModifyMessage = new OptionModifyMessage();
 				optionModifyMessage.optionInfo = optionInfo;
 				optionModifyMessage.sendTcp(realiveProcessInfo.tcpPort);
