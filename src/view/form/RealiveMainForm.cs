@@ -162,6 +162,11 @@ namespace DalvoDex.overlay.view.form
 		{
 			RealiveProcessInfo processInfo = processList.getRealiveProcessInfo(tcpPort);
 			if (processInfo == null) return;
+			endSession(processInfo, error);
+		}
+
+		private void endSession(RealiveProcessInfo processInfo, string error)
+		{
 			if (twitterSearchWorker != null && twitterSearchWorker.processList.Contains(processInfo))
 			{
 				twitterSearchWorker.removeProcess(processInfo);
@@ -183,7 +188,8 @@ namespace DalvoDex.overlay.view.form
 			optionInfo.save(TenUtils.getStartupPath() + @"\" + OptionInfo.FILE_NAME);
 			processList.sendOptionInfo(optionInfo);
 			if (twitterSearchWorker != null) twitterSearchWorker.modifyTwitterSetup(optionInfo);
-			if (dlg.ngModifyFlg)
+			// A session with no engine has no port to tell.
+			if (dlg.ngModifyFlg && processInfo.realiveProcess != null)
 			{
 				RealiveModifyMessage message = new RealiveModifyMessage();
 				message.ngList = realiveHistory.ngList;
@@ -203,7 +209,9 @@ namespace DalvoDex.overlay.view.form
 					&& processInfo.runStatus != RealiveRunStatus.runend)
 				{
 					processInfo.runStatus = RealiveRunStatus.runend;
-					new RealiveEndMessage().sendTcp(processInfo.tcpPort);
+					// A session with no engine is ended here; an engine ends and then tells us.
+					if (processInfo.realiveProcess == null) endSession(processInfo, null);
+					else new RealiveEndMessage().sendTcp(processInfo.tcpPort);
 					showSessionList();
 				}
 			}
