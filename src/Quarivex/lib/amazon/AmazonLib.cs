@@ -233,9 +233,10 @@ namespace Quarivex.lib.amazon
                 String theTitle = titleNode.InnerText;
                 title = theTitle;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignore error
+                // ignore error; an error answer's response is closed so its connection is freed
+                closeErrorResponse(ex);
                 title = null;
             }
             return title;
@@ -326,13 +327,23 @@ namespace Quarivex.lib.amazon
                     numItem++;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignore error
+                // ignore error; an error answer's response is closed so its connection is freed
+                closeErrorResponse(ex);
             }
 
             // This is the count added by this call, not the list's total.
             return numItem;
+        }
+
+        private static void closeErrorResponse(Exception ex)
+        {
+            WebException webException = ex as WebException;
+            if (webException != null && webException.Response != null)
+            {
+                webException.Response.Close();
+            }
         }
     }
 
