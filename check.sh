@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs what is missing (Debian packages), builds everything and runs the tests under Mono in
-# Xvfb. Prints "N passed, N failed" and exits non-zero on any failure.
+# Xvfb, one at a time, since every form of the process shares Mono's X11 driver and fontconfig.
+# Prints "N passed, N failed" and exits non-zero on any failure.
 set -eu
 cd "$(dirname "$0")"
 packages="mono-complete xvfb xauth libgdiplus fonts-ipafont-gothic x11-apps curl gcc"
@@ -13,7 +14,7 @@ fi
 dotnet build tcoverlay.slnx -nologo -v q
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 set +e
-MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/tcoverlay.Tests.dll -noshadow | tee /tmp/tcoverlay-tests.log
+MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/tcoverlay.Tests.dll -noshadow -parallel none | tee /tmp/tcoverlay-tests.log
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E "Total: [0-9]+" /tmp/tcoverlay-tests.log | tail -1)
