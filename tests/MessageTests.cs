@@ -161,16 +161,10 @@ public class MessageTests
     [Fact]
     public void ControllerClosesAndEndsSessionsWithoutAppInfoOrLiveHelper()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        // OnLoad starts a windowless session (no helper process) locked on to /bin/true.
-        string file = Path.Combine(dir, "session.xml");
-        File.WriteAllText(file, "<RealiveInfo><RealiveName>boot</RealiveName><appInfo><appPath>/bin/true</appPath></appInfo>" +
-            "<realiveRunMode>TCENGINE</realiveRunMode></RealiveInfo>");
+        // Its own session is windowless: no helper process.
         var ini = new IniFileInfo { mainTcpPort = Ui.FreePort() };
         var options = new OptionInfo();
-        options.realive.LiveCommentPath = dir;
-        var form = Ui.Run(() => new RealiveMainForm(ini, options, new[] { file }));
+        var form = ProgramTests.Controller(ini, options);
         var list = form.processList.processList;
         Func<string, RealiveInfo, int, RealiveProcessInfo> entry = (id, info, port) =>
             new RealiveProcessInfo(new RealiveHistory { historyId = id, realiveInfo = info }) { tcpPort = port };

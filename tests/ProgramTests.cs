@@ -272,21 +272,28 @@ public class ProgramTests
         return p;
     }
 
-    [Fact]
-    public void ControllerRoutesThreadChoiceAndPostBySessionPort()
+    // A controller logging into a new folder; OnLoad starts its session file: a windowless board
+    // session locked on to /bin/true.
+    internal static RealiveMainForm Controller(IniFileInfo ini, OptionInfo options)
     {
         string dir = Path.Combine(Path.GetTempPath(), "tcov" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        // OnLoad starts this session file: a windowless board session locked on to /bin/true.
         string file = Path.Combine(dir, "session.xml");
         File.WriteAllText(file, "<RealiveInfo><RealiveName>boot</RealiveName><appInfo><appPath>/bin/true</appPath></appInfo>" +
             "<realiveRunMode>TCENGINE</realiveRunMode></RealiveInfo>");
+        options.realive.LiveCommentPath = dir;
+        return Ui.Run(() => new RealiveMainForm(ini, options, new[] { file }));
+    }
+
+    [Fact]
+    public void ControllerRoutesThreadChoiceAndPostBySessionPort()
+    {
         var ini = new IniFileInfo { mainTcpPort = Ui.FreePort() };
         var options = new OptionInfo();
-        options.realive.LiveCommentPath = dir;
         using (var board = new Board())
         {
-            var form = Ui.Run(() => new RealiveMainForm(ini, options, new[] { file }));
+            var form = Controller(ini, options);
+            string dir = options.realive.LiveCommentPath;
             int portA = Ui.FreePort(), portB = Ui.FreePort();
             RealiveProcessInfo a = Session(portA, dir), b = Session(portB, dir);
             form.Invoke(new Action(() => form.processList.processList.AddRange(new[] { a, b })));
