@@ -178,6 +178,13 @@ public class MessageTests
         new RealiveEndMessage { tcpPort = portA }.sendTcp(ini.mainTcpPort);
         Ui.Until(() => !form.processList.processList.Contains(a), "ended session removed");
 
+        // A windowless session whose end time has passed is ended by the controller itself.
+        var timed = new RealiveInfo();
+        timed.scheduleInfo.once = new RealiveScheduleOnceInfo { isEndDate = true, autoEndMode = true, endDate = DateTime.Now };
+        var d = entry("d", timed, 0);
+        form.Invoke(new Action(() => list.Add(d)));
+        Ui.Until(() => !list.Contains(d), "windowless session ended at its end time");
+
         // Settings and shutdown: a helper that takes messages but exits before the timeout, beside sessions with no helper.
         int portC = Ui.FreePort();
         var helperPort = Ui.Listen(portC);
