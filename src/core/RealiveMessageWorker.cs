@@ -168,21 +168,18 @@ namespace DalvoDex.overlay.core
 
 					while (messageCnt > 0)
 					{
+						RealiveMessage message;
+						lock (this.messageList)
+						{
+							message = this.messageList[0];
+						}
 						try
 						{
-							RealiveMessage message;
-							lock (this.messageList)
-							{
-								message = this.messageList[0];
-							}
 							this.runMessage(message);
 						}
 						catch
 						{
-							lock (this.messageList)
-							{
-								this.errorMessageList.Add(this.messageList[0]);
-							}
+							this.errorMessageList.Add(message);
 						}
 						finally
 						{
