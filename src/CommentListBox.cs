@@ -350,14 +350,14 @@ namespace DalvoDex.overlay
                         // Items already flagged are dropped on every check, whatever ngInfo says.
                         // After a removal cnt is stepped back, because the next item has shifted
                         // into the same index.
-                        if( ( ( RealiveCommentBase )realiveComment ).NGFlag ) {
+                        if( realiveComment.NGFlag ) {
                             remove( cnt );
                             cnt --;
                             continue;
                         }
                         
                         if( NGUtils.ngCheck( ngInfo, realiveComment.userId, realiveComment.comment ) ) {
-                            ( ( RealiveCommentBase )realiveComment ).NGFlag = true;
+                            realiveComment.NGFlag = true;
                             remove( cnt );
                             cnt --;
                         }

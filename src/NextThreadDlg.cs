@@ -111,7 +111,7 @@ namespace DalvoDex.overlay
                     // Hides threads that already have 1000 or more posts, except on ptuna boards.
                     // In next mode the current thread is also left out, so it cannot be picked as
                     // its own successor.
-                    if( realiveInfo.liveMedia.boardType == Board2chType.ptuna || info.count < 1000 ) {
+                    if( realiveInfo.liveMedia.boardType == Board2chType.ptuna || info.count < ThreadInfo.maxArticle ) {
                         if( threadSelectMode == ThreadSelectMode.next ) {
                             // A missing current thread means nothing is excluded, so every
                             // eligible thread is listed.

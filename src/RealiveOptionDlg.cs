@@ -154,7 +154,6 @@ namespace DalvoDex.overlay
 
             // 実況設定
             chkEndDate.Checked = realiveHistory.realiveInfo.scheduleInfo.once.isEndDate;
-            ApplicationInfo app_info = realiveHistory.realiveInfo.appInfo;
             RealiveScheduleInfo sch_info = realiveHistory.realiveInfo.scheduleInfo;
             // 実行モードによって入力可不可を変更
             switch ( realiveHistory.realiveInfo.realiveRunMode )
@@ -338,7 +337,6 @@ namespace DalvoDex.overlay
         /// </summary>
         private void setOptionInfo()
 		{
-            ApplicationInfo app_info = realiveHistory.realiveInfo.appInfo;
             RealiveScheduleInfo sch_info = realiveHistory.realiveInfo.scheduleInfo;
 
             // 実行モード関連
@@ -608,8 +606,7 @@ namespace DalvoDex.overlay
             // minute spinners, so the picker's own time of day is ignored. For example, date
             // 2024/01/05 with hour 9 and minute 5 gives "2024/01/05 09:05:00". DateTime.Parse
             // reads it with the current culture.
-            DateTime enddate = DateTime.Parse(sb.ToString());
-            return enddate;
+            return DateTime.Parse(sb.ToString());
         }
     }
 }

@@ -122,15 +122,12 @@ namespace DalvoDex.overlay {
 		/// Returns the error message to show, or null when the input can be saved.
 		/// </summary>
 		public string validate() {
-			string retStr = null;
 			if (this.cmbNGType.SelectedIndex == -1){
-				retStr = "種別を指定してください。";
-				return retStr;
+				return "種別を指定してください。";
 			}
 			// Text made only of whitespace counts as empty.
 			if (this.txtNGText.Text.Trim().Length == 0) {
-				retStr = "設定内容を指定してください。";
-				return retStr;
+				return "設定内容を指定してください。";
 			}
 			bool ngFound = false;
 			if (this.ngListView != null) {
@@ -180,16 +177,15 @@ namespace DalvoDex.overlay {
 				}
 			}
 			if (ngFound) {
-				retStr = "このNG設定は既に登録されています。";
-				return retStr;
+				return "このNG設定は既に登録されています。";
 			}
 			return null;
 		}
 
 		private void btnOk_Click(object sender, EventArgs e) {
-			string validArg = this.validate();
-			if (validArg != null) {
-				MessageDlgUtil.ShowErrorMessage(this, validArg, this.Text);
+			string errorMessage = this.validate();
+			if (errorMessage != null) {
+				MessageDlgUtil.ShowErrorMessage(this, errorMessage, this.Text);
 				// The OK button carries no DialogResult, so the dialog stays open when validation
 				// fails.
 				this.DialogResult = DialogResult.None;
