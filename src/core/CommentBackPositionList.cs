@@ -40,7 +40,7 @@ namespace DalvoDex.overlay.core
 		{
 			bool ret = true;
 			int minTop = -1;
-			int incTop = -1;
+			int minCollisionTop = -1;
 			double minCollision = -1;
 
 			CommentBackPosition comBack = createCommentBackPosition(com, velocity);
@@ -48,7 +48,7 @@ namespace DalvoDex.overlay.core
 			// The search starts 5 pixels below the last placed comment and moves downward.
 			comBack.Top = Top + MaxCommentBottom + 5;
 			comBack.Bottom = comBack.Top + com.Height;
-			int uz = comBack.Top;
+			int startTop = comBack.Top;
 			int plusCount = 0;
 
 			while (comBack.Bottom < Bottom)
@@ -69,10 +69,10 @@ namespace DalvoDex.overlay.core
 							collision += checkedCollision * 100 + ((10000 * checkedCollision) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 						}
 
-						int currentCollision2 = currentCollision(comBack, backPosition);
-						if (currentCollision2 > 0)
+						int currentCollisionArea = currentCollision(comBack, backPosition);
+						if (currentCollisionArea > 0)
 						{
-							collision += currentCollision2 * 100 + ((10000.0 * currentCollision2) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
+							collision += currentCollisionArea * 100 + ((10000.0 * currentCollisionArea) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 						}
 					}
 				}
@@ -81,7 +81,7 @@ namespace DalvoDex.overlay.core
 				{
 					if (minCollision > collision || minCollision == -1)
 					{
-						incTop = comBack.Top;
+						minCollisionTop = comBack.Top;
 						minCollision = collision;
 					}
 					minFlag = false;
@@ -124,7 +124,7 @@ namespace DalvoDex.overlay.core
 				comBack.Bottom = comBack.Top + com.Height;
 				int incr = 0;
 
-				while (comBack.Top < uz && comBack.Bottom < Bottom)
+				while (comBack.Top < startTop && comBack.Bottom < Bottom)
 				{
 					bool minFlag = true;
 					double collision = 0;
@@ -140,10 +140,10 @@ namespace DalvoDex.overlay.core
 								collision += checkedCollision * 100 + ((10000 * checkedCollision) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 							}
 
-							int currentCollision2 = currentCollision(comBack, backPosition);
-							if (currentCollision2 > 0)
+							int currentCollisionArea = currentCollision(comBack, backPosition);
+							if (currentCollisionArea > 0)
 							{
-								collision += currentCollision2 * 100 + ((10000.0 * currentCollision2) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
+								collision += currentCollisionArea * 100 + ((10000.0 * currentCollisionArea) / backPosition.area()) + backPosition.collision * 10 + backPosition.area();
 							}
 						}
 					}
@@ -152,7 +152,7 @@ namespace DalvoDex.overlay.core
 					{
 						if (minCollision > collision || minCollision == -1)
 						{
-							incTop = comBack.Top;
+							minCollisionTop = comBack.Top;
 							minCollision = collision;
 						}
 						minFlag = false;
@@ -183,7 +183,7 @@ namespace DalvoDex.overlay.core
 
 			if (minTop == -1)
 			{
-				if (incTop == -1)
+				if (minCollisionTop == -1)
 				{
 					// With no scored row at all, the next row is used, going back to the top if it
 					// would pass the bottom.
@@ -196,7 +196,7 @@ namespace DalvoDex.overlay.core
 				}
 				else
 				{
-					com.Top = incTop;
+					com.Top = minCollisionTop;
 					MaxCommentBottom = com.Top + com.Height - Top;
 				}
 
@@ -363,18 +363,17 @@ namespace DalvoDex.overlay.core
 				return 0;
 			}
 
-			int comBackTop = backPosition.Top;
+			int overlapTop = backPosition.Top;
 			if (comBack.Top > backPosition.Top)
 			{
-				comBackTop = comBack.Top;
+				overlapTop = comBack.Top;
 			}
-			int comBackBottom = backPosition.Bottom;
+			int overlapBottom = backPosition.Bottom;
 			if (comBack.Bottom < backPosition.Bottom)
 			{
-				comBackBottom = comBack.Bottom;
+				overlapBottom = comBack.Bottom;
 			}
-			double collision = (backPositionOut - comBackEnt) * (comBackBottom - comBackTop);
-			return collision;
+			return (backPositionOut - comBackEnt) * (overlapBottom - overlapTop);
 		}
 
 		/// <summary>

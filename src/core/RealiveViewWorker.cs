@@ -186,19 +186,19 @@ namespace DalvoDex.overlay.core
 
 		public virtual void doEnd()
 		{
-			bool wt = false;
-			bool ct = false;
+			bool workerThreadEnded = false;
+			bool commentThreadEnded = false;
 
 			// Each loop checks this flag, so it has to be set before waiting on the threads.
 			TerminateFlg = true;
 
 			// 各スレッドが終了してから終了する。
-			while ( !wt || !ct ) {
-				if ( !wt ) {
+			while ( !workerThreadEnded || !commentThreadEnded ) {
+				if ( !workerThreadEnded ) {
 					if ( workerThread != null ) {
 						try {
 							if ( !workerThread.IsAlive ) {
-								wt = true;
+								workerThreadEnded = true;
 							}//if
 						}//try
 						catch {
@@ -206,14 +206,14 @@ namespace DalvoDex.overlay.core
 						}//catch
 					}//if
 					else {
-						wt = true;
+						workerThreadEnded = true;
 					}//else
 				}//if
-				if ( !ct ) {
+				if ( !commentThreadEnded ) {
 					if ( commentThread != null ) {
 						try {
 							if ( !commentThread.IsAlive ) {
-								ct = true;
+								commentThreadEnded = true;
 							}//if
 						}//try
 						catch {
@@ -221,7 +221,7 @@ namespace DalvoDex.overlay.core
 						}//catch
 					}//if
 					else {
-						ct = true;
+						commentThreadEnded = true;
 					}//else
 				}//if
 				Application.DoEvents();
@@ -298,8 +298,6 @@ namespace DalvoDex.overlay.core
 			double speed;
 			TimeSpan ts;
 
-			DateTime nowtime = DateTime.Now;
-
 			if ( optionInfo.commentShadow ) {
 				dInterval+=0.15;
 				backPosList.move( 0.15 );
@@ -359,7 +357,7 @@ namespace DalvoDex.overlay.core
 						// Pixels moved per tick. For a 100 px comment at speed 100 without shadow:
 						// width = 512 + 200 = 712, and 712 * 0.125 / 8 = 11 px. That is width / 8
 						// px per second, so a comment crosses in about scroll_viewtime (8 s).
-						xposIncrement = (int)(width * interval/8 * (float)(optionInfo.commentSpeed) / 100);
+						xposIncrement = (int)(width * interval/scroll_viewtime * (float)(optionInfo.commentSpeed) / 100);
 						xpos = (comment.Left - xposIncrement);
 						comment.Left = xpos;
 
@@ -426,11 +424,11 @@ namespace DalvoDex.overlay.core
 						switch( comment.viewMode ) {
 							case CommentViewMode.right2left:
 								width = standard_width + comment.Width * 2;
-								speed = width / 8 * (float)(optionInfo.commentSpeed) / 100;
+								speed = width / scroll_viewtime * (float)(optionInfo.commentSpeed) / 100;
 								// Same speed formula as the per-tick move, applied to the elapsed
 								// seconds. For example, 2 s late with width 712 at speed 100 gives
 								// 712 * 2 / 8 = 178 px left of the right edge.
-								xposIncrement = (int)(width * interval/8 * (float)(optionInfo.commentSpeed) / 100);
+								xposIncrement = (int)(width * interval/scroll_viewtime * (float)(optionInfo.commentSpeed) / 100);
 								xpos = screenWidth - xposIncrement;
 								comment.Left = xpos;
 
@@ -440,7 +438,7 @@ namespace DalvoDex.overlay.core
 								backPosList.addCommentPosition( comment, speed );
 								
 								if ( backPosList.MaxCommentBottom == 0 ) {
-									dInterval -= ( comment.Left-screenWidth+comment.Width )*8/width*100/(float)optionInfo.commentSpeed;
+									dInterval -= ( comment.Left-screenWidth+comment.Width )*scroll_viewtime/width*100/(float)optionInfo.commentSpeed;
 								}//if
 								
 								if ( !comment.viewTopShift ) {
@@ -522,8 +520,6 @@ namespace DalvoDex.overlay.core
 			}//for
 
 			transForm.Invalidate();
-
-			TimeSpan sp = DateTime.Now - nowtime;
 		}//commentPosition
 
 
@@ -532,8 +528,7 @@ namespace DalvoDex.overlay.core
 		/// </summary>
 		public virtual DateTime getLiveDate( RealiveComment realiveComment )
 		{
-			DateTime liveDate = realiveComment.commentDate;
-			return liveDate;
+			return realiveComment.commentDate;
 		}//getLiveDate
 
 		public void changeBackPositionSize( int width, int height )
@@ -563,7 +558,6 @@ namespace DalvoDex.overlay.core
 		public virtual void resizeCommentPosition()
 		{
 			int xpos = 0;
-			int ypos = 0;
 			int screenWidth;
 			int screenHeight = transForm.Height;
 			int width;
@@ -575,7 +569,6 @@ namespace DalvoDex.overlay.core
 			}//if
 
 			TimeSpan ts;
-			DateTime nowtime = DateTime.Now;
 			
 			// Stack offsets and lanes restart from empty, and only the scrolling comments still on
 			// screen are registered again.
@@ -596,7 +589,7 @@ namespace DalvoDex.overlay.core
 					case CommentViewMode.right2left:
 						// The comment stays where it is; only the drawing thread moves it.
 						width = standard_width + comment.Width * 2;
-						speed = width / 8 * (float)(optionInfo.commentSpeed) / 100;
+						speed = width / scroll_viewtime * (float)(optionInfo.commentSpeed) / 100;
 						xpos = comment.Left;
 
 						//コメント欄の大きさの変更に対応する。

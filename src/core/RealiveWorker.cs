@@ -321,42 +321,42 @@ namespace DalvoDex.overlay.core {
             // thread that was never created counts as finished.
             this.TerminateFlg = true;
 
-            bool bWorkerThreadIsAlive = false;
-            bool bCommentThreadIsAlive = false;
+            bool bWorkerThreadEnded = false;
+            bool bCommentThreadEnded = false;
 
-            // The flags are really "has finished", despite their names; the loop runs until both
-            // are true. Application.DoEvents keeps the UI thread pumping messages so that a thread
+            // The flags mean "has finished"; the loop runs until both are true.
+            // Application.DoEvents keeps the UI thread pumping messages so that a thread
             // blocked on the UI can still finish.
-            while (!(bWorkerThreadIsAlive && bCommentThreadIsAlive)) {
+            while (!(bWorkerThreadEnded && bCommentThreadEnded)) {
 
                 // DataWorkerスレッドが終了したかどうか
-                if (! bWorkerThreadIsAlive) {
+                if (! bWorkerThreadEnded) {
                     if (workerThread != null) {
                         // DataWorkerスレッドがリアル稼動している場合
                         try {
                             if (!workerThread.IsAlive) {
-                                bWorkerThreadIsAlive = true;
+                                bWorkerThreadEnded = true;
                             }
                         } catch {
                             
                         }
                     } else {
-                        bWorkerThreadIsAlive = true;
+                        bWorkerThreadEnded = true;
                     }
                 }
 
                 // 表示処理スレッドが終了したかどうか
-                if (! bCommentThreadIsAlive) {
+                if (! bCommentThreadEnded) {
                     if (commentThread != null) {
                         // 表示処理スレッドがリアル稼動している場合
                         try {
                             if (!commentThread.IsAlive) {
-                                bCommentThreadIsAlive = true;
+                                bCommentThreadEnded = true;
                             }
                         } catch {
                         }
                     } else {
-                        bCommentThreadIsAlive = true;
+                        bCommentThreadEnded = true;
                     }
                 }
                 Application.DoEvents();
@@ -451,12 +451,12 @@ namespace DalvoDex.overlay.core {
             // Resets the stacking offset of the top row once upDownViewTime seconds have passed
             // since the row began, or once the rows have filled the window height. New top
             // comments then start again from the top.
-            if ((workTime.TotalMilliseconds / 1000 >= (double) optionInfo.upDownViewTime) ||
+            if ((workTime.TotalMilliseconds / 1000 >= optionInfo.upDownViewTime) ||
                 !(this.upPos < backPosList.Bottom - backPosList.Top)) {
                 this.upPos = 0;
             }
             workTime = viewTime - this.downStartTime;
-            if ((workTime.TotalMilliseconds / 1000 >= (double) optionInfo.upDownViewTime) ||
+            if ((workTime.TotalMilliseconds / 1000 >= optionInfo.upDownViewTime) ||
                 !(this.bottomPos < backPosList.Bottom - backPosList.Top)) {
                 this.bottomPos = 0;
             }
@@ -633,8 +633,7 @@ namespace DalvoDex.overlay.core {
          * 各モード毎に開始時間の計算を行う。
          */
         public virtual DateTime getLiveDate(RealiveComment realiveComment) {
-            DateTime commentTime = realiveComment.commentDate;
-            return commentTime;
+            return realiveComment.commentDate;
         }
 
         /**

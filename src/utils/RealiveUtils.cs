@@ -20,7 +20,7 @@ namespace DalvoDex.overlay.utils
 			ThreadListInfo selectThread = null;
 			foreach (ThreadListInfo info in threadList)
 			{
-				if (liveMedia.boardType != Board2chType.Nicovip && info.count >= 1000) continue;
+				if (liveMedia.boardType != Board2chType.Nicovip && info.count >= ThreadInfo.maxArticle) continue;
 				if (current != null && current.datFile.Equals(info.datFile)) continue;
 				if (selectThread == null
 					|| (mode == AutoThreadSelectMode.NEW_CREATE_SELECT && selectThread.createDate < info.createDate)
