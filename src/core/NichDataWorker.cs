@@ -151,23 +151,23 @@ namespace DalvoDex.overlay.core
             {
                 // Picking the same dat file again keeps the running logger. A different file ends
                 // the old thread's log and starts a new one.
-                bool flg = true;
+                bool isNewThread = true;
                 //既にスレッド情報が格納されているか
                 if(this.threadInfo != null)
                 {
                     //格納されているスレッドと同じスレッドかをチェック
                     if(pThreadInfo.datFile.Equals(this.threadInfo.datFile))
                     {
-                        flg = false;
+                        isNewThread = false;
                     }
                     else
                     {
                         //違うスレッドなので、現在書き込み中のログを終了させる。
                         this.threadInfo.logger.end();
-                        flg = true;
+                        isNewThread = true;
                     }
                 }
-                if (flg)
+                if (isNewThread)
                 {
                     this.threadInfo = pThreadInfo;
                     // The new logger is shared with the thread so both write to the same log.
@@ -239,31 +239,31 @@ namespace DalvoDex.overlay.core
                             if (pList.Count > 0)
                             {
                                 //最終番号を格納する
-                                ArticleInfo con = pList[pList.Count - 1];
+                                ArticleInfo lastArticle = pList[pList.Count - 1];
                                 // Splits the fetched posts into batches of at most hoseiValue
                                 // (100) sent one after another. For 250 posts the loop runs 3
                                 // times: 100, 100, then the remaining 50. With exactly 200 posts
                                 // the third pass finds an empty list and sends nothing.
                                 for (int i = pList.Count / NichDataWorker.hoseiValue + 1, j = 1; j <= i; j++)
                                 {
-                                    List<ArticleInfo> list = null;
+                                    List<ArticleInfo> batch = null;
                                     //DATバッファ配列を作る
                                     if (pList.Count <= NichDataWorker.hoseiValue)
                                     {
                                         // The last batch takes the rest too, so an extra pass
                                         // (exactly 100 or 200 posts) finds pList empty.
-                                        list = pList;
+                                        batch = pList;
                                         pList = new List<ArticleInfo>();
                                     }
                                     else
                                     {
-                                        list = new List<ArticleInfo>();
+                                        batch = new List<ArticleInfo>();
                                         // Moves the first hoseiValue posts out of pList, so pList
                                         // shrinks with each batch and the final pass can send
                                         // whatever is left.
                                         for (int k = 0; k < NichDataWorker.hoseiValue; k++)
                                         {
-                                            list.Add(pList[0]);
+                                            batch.Add(pList[0]);
                                             pList.RemoveAt(0);
                                         }
                                     }
@@ -271,10 +271,10 @@ namespace DalvoDex.overlay.core
                                     if ( this.realiveProcessInfo.realiveRunMode == RealiveRunMode.WINDOWS )
                                     {
                                         // An empty batch is never sent over TCP.
-                                        if (list.Count > 0)
+                                        if (batch.Count > 0)
                                         {
                                             ReceiveCommentMessage message = new ReceiveCommentMessage();
-                                            message.articleList = list;
+                                            message.articleList = batch;
                                             message.datOut = this.threadInfo.datOut;
                                             message.sendTcp(this.realiveProcessInfo.tcpPort);
                                         }
@@ -290,7 +290,7 @@ namespace DalvoDex.overlay.core
                                 }
 
                                 //次スレ取得処理
-                                if (con.no >= this.realiveHistory.optionInfo.option2ch(this.realiveHistory.realiveInfo.liveMedia.boardType).nextListViewPos)
+                                if (lastArticle.no >= this.realiveHistory.optionInfo.option2ch(this.realiveHistory.realiveInfo.liveMedia.boardType).nextListViewPos)
                                 {
                                     if ( this.nextThread == null )
                                     {
@@ -441,11 +441,11 @@ namespace DalvoDex.overlay.core
                                 case RealiveRunMode.TCENGINE:
                                     // threadAutoSelect swallows errors and may return null; then
                                     // the next pass tries again.
-                                    ThreadInfo threadInfo = this.threadAutoSelect();
+                                    ThreadInfo selectedThread = this.threadAutoSelect();
                                     //新スレッド情報を設定する。
-                                    if (threadInfo != null)
+                                    if (selectedThread != null)
                                     {
-                                        this.setThreadInfo(threadInfo);
+                                        this.setThreadInfo(selectedThread);
                                     }
                                     break;
                             }
@@ -516,9 +516,9 @@ namespace DalvoDex.overlay.core
 
             // Average posts per request, blended with 5 virtual requests of averageCount (1.5) so
             // early values stay steady. With 0 posts after 1 request it gives 7.5 / 6 = 1.25.
-            float aCount = (NichDataWorker.averageCount * 5 + (float)this.totalCount) / ((float)5 + requestCount);
+            float aCount = (NichDataWorker.averageCount * 5 + this.totalCount) / ((float)5 + requestCount);
 
-            float _workInterval = (float)(this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval);
+            float _workInterval = this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval;
 
             //リクエストが2回以上なら平均値を算出する
             if (this.requestCount > 1)
@@ -530,27 +530,27 @@ namespace DalvoDex.overlay.core
 
             // The step per post of difference is the gap between the current and measured interval
             // divided by the average, clamped to 100–500 ms.
-            float ave = (Math.Abs(this.Interval - _workInterval) / aCount);
-            if (ave < 100.0F)
+            float step = (Math.Abs(this.Interval - _workInterval) / aCount);
+            if (step < 100.0F)
             {
-                ave = 100.0F;
+                step = 100.0F;
             }
-            else if (ave > maxHoseiValue)
+            else if (step > maxHoseiValue)
             {
-                ave = maxHoseiValue;
+                step = maxHoseiValue;
             }
             //取得数が平均以上かつ基準間隔以下なら、補正幅を半分にする
-            if ((float)articleCount > aCount && this.Interval <= this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval)
+            if (articleCount > aCount && this.Interval <= this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval)
             {
-                ave = ave / 2;
+                step = step / 2;
             }
-            else if ((float)articleCount < aCount && this.Interval > this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval)
+            else if (articleCount < aCount && this.Interval > this.realiveHistory.optionInfo.option2ch(boardType).TimeLineInterval)
             {
-                ave = ave / 2;
+                step = step / 2;
             }
             // More posts than average shortens the interval, fewer lengthens it. With 4 posts,
             // average 1.5 and a step of 100, a 3000 ms interval becomes 3000 - 2.5 * 100 = 2750.
-            this.Interval -= (int)(((float)articleCount - aCount) * ave);
+            this.Interval -= (int)((articleCount - aCount) * step);
             //最大時間をオーバーしてないか?
             if (this.Interval > pMaxRange)
             {
@@ -618,8 +618,7 @@ namespace DalvoDex.overlay.core
             PostCommentResponseMessage responseMessage = new PostCommentResponseMessage();
             try
             {
-                int result = this.write(message.title, message.command, message.comment, message.time);
-                responseMessage.responseCode = result;
+                responseMessage.responseCode = this.write(message.title, message.command, message.comment, message.time);
                 responseMessage.message = this.WriteErrorMessage;
             }
             catch (Exception e)

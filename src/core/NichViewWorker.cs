@@ -439,7 +439,7 @@ namespace DalvoDex.overlay.core
                                     // changes.
                                     for (int i = j * 5; i < (j * 5) + 5 && i < nichList.Count; i++)
                                     {
-                                        NichComment nichComment2 = nichList[i];
+                                        NichComment batchComment = nichList[i];
 
                                         // While the list box is paused or hidden, comments go to
                                         // its stack instead, and the oldest stacked one is dropped
@@ -451,7 +451,7 @@ namespace DalvoDex.overlay.core
                                             {
                                                 commentListBox.removeStack(0);
                                             }
-                                            commentListBox.addStack(nichComment2);
+                                            commentListBox.addStack(batchComment);
                                         }
                                         else
                                         {
@@ -459,7 +459,7 @@ namespace DalvoDex.overlay.core
                                             {
                                                 commentListBox.remove(commentListBox.commentCount - 1);
                                             }
-                                            commentListBox.add(nichComment2);
+                                            commentListBox.add(batchComment);
                                         }
                                     }
                                 }));
@@ -565,7 +565,7 @@ namespace DalvoDex.overlay.core
                 foreach (ThreadListInfo info in threadList)
                 {
                     if (realiveHistory.realiveInfo.liveMedia.boardType != Board2chType.Nicovip
-                        && info.count >= 1000)
+                        && info.count >= ThreadInfo.maxArticle)
                     {
                         continue;
                     }
@@ -728,32 +728,32 @@ namespace DalvoDex.overlay.core
             }
 
             
-                List<string> stringList = new List<string>();
-                stringList.Add(realiveHistory.realiveInfo.RealiveName);
+                List<string> keywordList = new List<string>();
+                keywordList.Add(realiveHistory.realiveInfo.RealiveName);
                 if (realiveHistory.category != null)
                 {
-                    stringList.Add(realiveHistory.category.categoryName);
+                    keywordList.Add(realiveHistory.category.categoryName);
                 }
-                stringList.Add(realiveInfo.liveMedia.boardInfo.boardName);
+                keywordList.Add(realiveInfo.liveMedia.boardInfo.boardName);
 
                 lock (lockObj)
                 {
                     if (threadInfo != null)
                     {
-                        stringList.Add(threadInfo.threadTitle);
+                        keywordList.Add(threadInfo.threadTitle);
                     }
                     if (nextThread != null)
                     {
-                        stringList.Add(nextThread.threadTitle);
+                        keywordList.Add(nextThread.threadTitle);
                     }
                 }
 
-                if (stringList.Count == 0)
+                if (keywordList.Count == 0)
                 {
-                    stringList.Add("2ch");
-                    stringList.Add("２ちゃんねる");
+                    keywordList.Add("2ch");
+                    keywordList.Add("２ちゃんねる");
                 }
-                adsenseWorker.amazonSearchWithOverlay(stringList.ToArray());
+                adsenseWorker.amazonSearchWithOverlay(keywordList.ToArray());
         }
 
         /// <summary>

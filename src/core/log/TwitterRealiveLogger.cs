@@ -94,11 +94,11 @@ namespace DalvoDex.overlay.core.log
 
                     Dictionary<String, Object> dic = jsSerializer.Deserialize<Dictionary<String, Object>>(loggerInfo.content);
                     Dictionary<String, Object> search_metaDic = (Dictionary<String, Object>)dic["search_metadata"];
-                    String serachQuery = (String)search_metaDic["query"];
+                    String searchQuery = (String)search_metaDic["query"];
 
                     // A new query starts a new file index. The same query appends its posts to the
                     // stored result.
-                    if (logQuery != null && logQuery.Equals(serachQuery))
+                    if (logQuery != null && logQuery.Equals(searchQuery))
                     {
                         //シリアライズ等で遅くしないために、ArrayList(要素の?辺りの処理が速い)を使?して添??理。
                         ArrayList logStatusList = (ArrayList)logDic["statuses"];
@@ -114,7 +114,7 @@ namespace DalvoDex.overlay.core.log
                     } else {
                         currentIndex = currentIndex + 1;
                         logDic = dic;
-                        logQuery = serachQuery;
+                        logQuery = searchQuery;
                         firstWrite = false;
 
                     }
