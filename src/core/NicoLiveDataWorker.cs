@@ -208,8 +208,8 @@ namespace DalvoDex.overlay.core
                             if (!channelInfo.threadId.Equals(nicoChannelInfo.threadId))
                             {
                                 nicoLive.disconnect();
-                                NicoLiveLogger ng = (NicoLiveLogger)logger;
-                                ng.nextFile();
+                                NicoLiveLogger nicoLogger = (NicoLiveLogger)logger;
+                                nicoLogger.nextFile();
 
                                 nicoLive.channelInfo = nicoChannelInfo;
                                 nicoLive.restartConnect();
@@ -289,31 +289,31 @@ namespace DalvoDex.overlay.core
                 return;
             }
 
-            List<string> stringList = new List<string>();
-            stringList.Add(realiveHistory.realiveInfo.RealiveName);
+            List<string> searchWords = new List<string>();
+            searchWords.Add(realiveHistory.realiveInfo.RealiveName);
             if (realiveHistory.category != null)
             {
-                stringList.Add(realiveHistory.category.categoryName);
+                searchWords.Add(realiveHistory.category.categoryName);
             }
-            stringList.Add(realiveHistory.realiveInfo.liveMedia.channelListInfo.channelName);
+            searchWords.Add(realiveHistory.realiveInfo.liveMedia.channelListInfo.channelName);
             if (realiveHistory.realiveInfo.liveMedia.channelListInfo.threadInfo.lastRes != null)
             {
                 string[] lastResSplit =
                     realiveHistory.realiveInfo.liveMedia.channelListInfo.threadInfo.lastRes.Split(' ');
                 foreach (string lastRes in lastResSplit)
                 {
-                    stringList.Add(lastRes);
+                    searchWords.Add(lastRes);
                 }
             }
 
-            if (stringList.Count == 0)
+            if (searchWords.Count == 0)
             {
-                stringList.Add("ニコニコ");
-                stringList.Add("動画");
-                stringList.Add("実況");
+                searchWords.Add("ニコニコ");
+                searchWords.Add("動画");
+                searchWords.Add("実況");
             }
 
-            adsenseWorker.amazonSearchWithOverlay(stringList.ToArray());
+            adsenseWorker.amazonSearchWithOverlay(searchWords.ToArray());
         }
     }
 }

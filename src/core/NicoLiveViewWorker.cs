@@ -192,14 +192,14 @@ namespace DalvoDex.overlay.core
                             {
                                 for (int i = j * 5; i < (j * 5) + 5 && i < nicoList.Count; i++)
                                 {
-                                    NicoComment nichComment2 = nicoList[i];
+                                    NicoComment boxComment = nicoList[i];
                                     if (commentListBox.IsCommentPause || !commentListBox.Visible)
                                     {
                                         if (commentListBox.commentStack.Count >= optionInfo.realive.CommentListboxLimit)
                                         {
                                             commentListBox.removeStack(0);
                                         }
-                                        commentListBox.addStack(nichComment2);
+                                        commentListBox.addStack(boxComment);
                                     }
                                     else
                                     {
@@ -207,7 +207,7 @@ namespace DalvoDex.overlay.core
                                         {
                                             commentListBox.remove(commentListBox.commentCount - 1);
                                         }
-                                        commentListBox.add(nichComment2);
+                                        commentListBox.add(boxComment);
                                     }
 
                                 }
@@ -245,31 +245,31 @@ namespace DalvoDex.overlay.core
                 return;
             }
 
-            List<string> stringList = new List<string>();
-            stringList.Add(realiveHistory.realiveInfo.RealiveName);
+            List<string> searchWords = new List<string>();
+            searchWords.Add(realiveHistory.realiveInfo.RealiveName);
             if (realiveHistory.category != null)
             {
-                stringList.Add(realiveHistory.category.categoryName);
+                searchWords.Add(realiveHistory.category.categoryName);
             }
-            stringList.Add(realiveHistory.realiveInfo.liveMedia.channelListInfo.channelName);
+            searchWords.Add(realiveHistory.realiveInfo.liveMedia.channelListInfo.channelName);
             if (realiveHistory.realiveInfo.liveMedia.channelListInfo.threadInfo.lastRes != null)
             {
                 string[] lastResSplit
                     = realiveHistory.realiveInfo.liveMedia.channelListInfo.threadInfo.lastRes.Split(' ');
                 foreach (string lastRes in lastResSplit)
                 {
-                    stringList.Add(lastRes);
+                    searchWords.Add(lastRes);
                 }
             }
 
-            if (stringList.Count == 0)
+            if (searchWords.Count == 0)
             {
-                stringList.Add("ニコニコ");
-                stringList.Add("動画");
-                stringList.Add("実況");
+                searchWords.Add("ニコニコ");
+                searchWords.Add("動画");
+                searchWords.Add("実況");
             }
 
-            adsenseWorker.amazonSearchWithOverlay(stringList.ToArray());
+            adsenseWorker.amazonSearchWithOverlay(searchWords.ToArray());
         }
 
 
@@ -284,8 +284,8 @@ namespace DalvoDex.overlay.core
                 foreach (RealiveComment rc in viewList)
                 {
                     rc.NGFlag = false;
-                    NicoComment ndc = (NicoComment)rc;
-                    if (NGUtils.ngCheckNicoJk(realiveHistory, ndc.liveComment))
+                    NicoComment nicoComment = (NicoComment)rc;
+                    if (NGUtils.ngCheckNicoJk(realiveHistory, nicoComment.liveComment))
                     {
                         rc.NGFlag = true;
                     }

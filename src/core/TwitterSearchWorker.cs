@@ -494,7 +494,7 @@ namespace DalvoDex.overlay.core
 
             // Time left until the rate-limit window resets. This may be negative if the reset time
             // has already passed.
-            TimeSpan sub = statusResult.ResetTime - DateTime.Now;
+            TimeSpan timeToReset = statusResult.ResetTime - DateTime.Now;
 
             tweetTotalCount = tweetTotalCount + statusResult.resultList.Count;
 
@@ -503,7 +503,7 @@ namespace DalvoDex.overlay.core
             float averageSpeed = (float)(tweetTotalCount + 25) / (requestCount + averageCount);
             // Milliseconds available per remaining request. Example: 600000 ms and 179 remaining
             // gives 600000/180 ≈ 3333.
-            float requestSpeed = (float)(sub.TotalMilliseconds / (statusResult.RemainCount + 1));
+            float requestSpeed = (float)(timeToReset.TotalMilliseconds / (statusResult.RemainCount + 1));
             if (requestCount == 1)
             {
                 firstAverage = requestSpeed;
@@ -542,7 +542,7 @@ namespace DalvoDex.overlay.core
             // ms.
             twitterInterval = twitterInterval - (int)((statusResult.resultList.Count - averageSpeed) * (diff));
 
-            double shortTime = sub.TotalMilliseconds - twitterInterval;
+            double shortTime = timeToReset.TotalMilliseconds - twitterInterval;
 
             if (statusResult.RemainCount > 0)
             {
@@ -551,11 +551,11 @@ namespace DalvoDex.overlay.core
                 int average = (int)(shortTime / statusResult.RemainCount);
                 if (average > maxInterval)
                 {
-                    twitterInterval = (int)(sub.TotalMilliseconds - (maxInterval * statusResult.RemainCount));
+                    twitterInterval = (int)(timeToReset.TotalMilliseconds - (maxInterval * statusResult.RemainCount));
                 }
                 else if (average < minInterval)
                 {
-                    twitterInterval = (int)(sub.TotalMilliseconds - (minInterval * statusResult.RemainCount));
+                    twitterInterval = (int)(timeToReset.TotalMilliseconds - (minInterval * statusResult.RemainCount));
                 }
 
                 // The final clamp always keeps the interval within the minimum and maximum while
@@ -573,7 +573,7 @@ namespace DalvoDex.overlay.core
             {
                 // With no requests left, the worker waits until the reset time and starts a fresh
                 // average.
-                twitterInterval = (int)sub.TotalMilliseconds;
+                twitterInterval = (int)timeToReset.TotalMilliseconds;
                 tweetTotalCount = 0;
                 requestCount = 0;
                 firstAverage = 0;

@@ -118,7 +118,7 @@ namespace DalvoDex.overlay.core
                                 // Posts created before the broadcast start are skipped.
                                 if (startTime <= status.CreateDate)
                                 {
-                                    comment = new TwitterComment(status, optionInfo, (Control)transForm);
+                                    comment = new TwitterComment(status, optionInfo, transForm);
 
                                     if (!DalvoDex.overlay.utils.NGUtils.ngCheckTwitter(realiveHistory, status))
                                     {
@@ -167,12 +167,12 @@ namespace DalvoDex.overlay.core
                             {
                                 for (int i = 0; i < cList.Count; i++)
                                 {
-                                    RealiveComment comment2 = cList[i];
-                                    if (!comment2.isInit)
+                                    RealiveComment realiveComment = cList[i];
+                                    if (!realiveComment.isInit)
                                     {
                                         try
                                         {
-                                            comment2.init();
+                                            realiveComment.init();
                                         }
                                         catch (Exception)
                                         {
@@ -197,7 +197,7 @@ namespace DalvoDex.overlay.core
                             {
                                 for (int j = i * 5; j < ((i * 5) + 5) && j < twList.Count; j++)
                                 {
-                                    TwitterComment comment2 = (TwitterComment)twList[j];
+                                    TwitterComment boxComment = twList[j];
                                     if (commentListBox.IsCommentPause || (!commentListBox.Visible))
                                     {
                                         //停止時
@@ -205,7 +205,7 @@ namespace DalvoDex.overlay.core
                                         {
                                             commentListBox.removeStack(0);
                                         }
-                                        commentListBox.addStack(comment2);
+                                        commentListBox.addStack(boxComment);
                                     }
                                     else
                                     {
@@ -215,7 +215,7 @@ namespace DalvoDex.overlay.core
                                         {
                                             commentListBox.remove(commentListBox.commentCount - 1);
                                         }
-                                        commentListBox.add(comment2);
+                                        commentListBox.add(boxComment);
                                     }
                                 }
                             }));
@@ -258,9 +258,9 @@ namespace DalvoDex.overlay.core
 
                 // Comments received after viewTime are shown earlier in proportion to their delay,
                 // at 8/300 of it. Example: a delay of 3000 ms moves the time back by 80 ms.
-                double v = (-(ts.TotalMilliseconds)) * 8 / 300;
+                double offsetMs = (-(ts.TotalMilliseconds)) * 8 / 300;
 
-                viewDate = viewTime.AddMilliseconds(v);
+                viewDate = viewTime.AddMilliseconds(offsetMs);
             }
 
             return viewDate;

@@ -97,7 +97,7 @@ namespace Quarivex.lib.twitter
             ArrayList statuses = top.ContainsKey("statuses") ? top["statuses"] as ArrayList : null;
             if (statuses == null)
             {
-                throw new TwitterException("search reply without statuses", 200);
+                throw new TwitterException("search reply without statuses", (int)HttpStatusCode.OK);
             }
             foreach (object o in statuses)
             {
