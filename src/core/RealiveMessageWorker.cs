@@ -578,13 +578,11 @@ namespace DalvoDex.overlay.core
 
 		public bool wmCopyDataMessage(ref System.Windows.Forms.Message message)
 		{
-			bool retBool = true;
-			WinApiUtil.COPYDATASTRUCT cds = new WinApiUtil.COPYDATASTRUCT();
 			//COPYDATASTRUCT以外を受信した時にInvalidCastExceptionが起こる
-			cds = (WinApiUtil.COPYDATASTRUCT)Marshal.PtrToStructure(
+			WinApiUtil.COPYDATASTRUCT cds = (WinApiUtil.COPYDATASTRUCT)Marshal.PtrToStructure(
 				message.LParam, typeof(WinApiUtil.COPYDATASTRUCT));
 
-			byte[] pBytes = new byte[(int)cds.cbData];
+			byte[] pBytes = new byte[cds.cbData];
 			System.Runtime.InteropServices.Marshal.Copy(cds.lpData, pBytes, 0, pBytes.Length);
 
 			MemoryStream ms = null;
@@ -608,7 +606,7 @@ namespace DalvoDex.overlay.core
 				}
 			}
 
-			return retBool;
+			return true;
 		}
 
 		/// <summary>

@@ -55,7 +55,6 @@ namespace DalvoDex.overlay.data
 			// alone.
 			if (realiveHistory.realiveInfo.realiveRunMode == RealiveRunMode.CaptureBMPOnly)
 			{
-				Process p = new Process();
 				string cmd = TenUtils.getStartupPath() + @"\" + REALIVE_ENGINE;
 				
 				// The engine is told its own port and the main port to report back to.
@@ -63,7 +62,7 @@ namespace DalvoDex.overlay.data
 				// The port is taken before launch, so a failed launch still uses up that number.
 				realiveProcessInfo.tcpPort = maxTcpPort++;
 
-				p = TransUtils.GetApplicationProcess(cmd, arg);
+				Process p = TransUtils.GetApplicationProcess(cmd, arg);
 				if (p == null) return null;
 
 				realiveProcessInfo.realiveProcess = p;
@@ -82,17 +81,16 @@ namespace DalvoDex.overlay.data
 			realiveProcessInfo.procType = RealiveProcessTypeEnum.history;
 			processList.Add(realiveProcessInfo);
 
-			Process p = new Process();
 			string cmd = TenUtils.getStartupPath() + @"\" + HISTORY_ENGINE;
 			// History playback always launches its engine and always takes the next port.
-			int onewPort = maxTcpPort++;
-			string arg = onewPort + " " + iniFileInfo.mainTcpPort;
+			int newPort = maxTcpPort++;
+			string arg = newPort + " " + iniFileInfo.mainTcpPort;
 
 			// Status is set to start before the launch is known to succeed.
 			realiveProcessInfo.runStatus = RealiveRunStatus.start;
-			realiveProcessInfo.tcpPort = onewPort;
+			realiveProcessInfo.tcpPort = newPort;
 
-			p = TransUtils.GetApplicationProcess(cmd, arg);
+			Process p = TransUtils.GetApplicationProcess(cmd, arg);
 			if (p == null) return null;
 
 			realiveProcessInfo.realiveProcess = p;
@@ -175,7 +173,7 @@ namespace DalvoDex.overlay.data
 			}
 
 			RealiveProcessInfo findRealiveProcessInfo = null;
-			bool bMainWindowClose = false;
+			bool bKeepMainWindow = false;
 			// Another session locked on to the same process means the shared window must stay
 			// open.
 			foreach (RealiveProcessInfo realiveProcessInfo in processList)
@@ -188,7 +186,7 @@ namespace DalvoDex.overlay.data
                     {
 						if (realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.Id == lockOnInfo.LockOnProcess.Id)
                         {
-							bMainWindowClose = true;
+							bKeepMainWindow = true;
                         }
                     }
                 }
@@ -206,7 +204,7 @@ namespace DalvoDex.overlay.data
 					// removed.
 					try
 					{
-						if (!bMainWindowClose)
+						if (!bKeepMainWindow)
 						{
 							realiveHistory.realiveInfo.appInfo.lockOnInfo.LockOnProcess.CloseMainWindow();
 						}
@@ -253,15 +251,15 @@ namespace DalvoDex.overlay.data
 				realiveEndMessage.sendTcp(realiveProcessInfo.tcpPort);
 			}
 
-			DateTime now = System.DateTime.Now;
+			DateTime waitStart = System.DateTime.Now;
 			// Allows 5 seconds plus 5 per remaining session; three sessions give 20 seconds before
 			// forced kills.
-			int wcount = 5 + (processList.Count * 5);
+			int waitSeconds = 5 + (processList.Count * 5);
 			while (processList.Count > 0)
 			{
-				DateTime stime = System.DateTime.Now;
-				TimeSpan gap = stime - now;
-				if (gap.TotalSeconds >= wcount)
+				DateTime now = System.DateTime.Now;
+				TimeSpan elapsed = now - waitStart;
+				if (elapsed.TotalSeconds >= waitSeconds)
 				{
 					for (int i = 0; i < processList.Count; i++)
 					{

@@ -21,9 +21,7 @@ namespace DalvoDex.overlay.pipe
 		/// </summary>
 		public string ReadString()
 		{
-			int len = 0;
-
-			len = ioStream.ReadByte() * 256;
+			int len = ioStream.ReadByte() * 256;
 			len += ioStream.ReadByte();
 			byte[] inBuffer = new byte[len];
 			// A long string may arrive in several chunks: read until the count is filled.
@@ -45,7 +43,7 @@ namespace DalvoDex.overlay.pipe
 			// Longer payloads are cut to 65535 bytes so the length fits the two-byte header.
 			if (len > UInt16.MaxValue)
 			{
-				len = (int)UInt16.MaxValue;
+				len = UInt16.MaxValue;
 			}
 			// Header is big-endian: a length of 300 is written as bytes 1 and 44.
 			ioStream.WriteByte((byte)(len / 256));

@@ -227,11 +227,11 @@ namespace DalvoDex.share.advertise
 
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(JsonAdsenseList));
                 // Only a success response replaces the previous schedule, once its counts are set.
-                JsonAdsenseList obj = (JsonAdsenseList)serializer.ReadObject(stream);
-                if (obj != null && obj.status.Equals("success"))
+                JsonAdsenseList received = (JsonAdsenseList)serializer.ReadObject(stream);
+                if (received != null && received.status.Equals("success"))
                 {
-                    obj.init();
-                    jsonObj = obj;
+                    received.init();
+                    jsonObj = received;
                 }
             }
             finally
@@ -410,14 +410,14 @@ namespace DalvoDex.share.advertise
             // addition after the first goes to the front, so later pieces come first. For example,
             // "Foo_Bar 第2話" gives ["Bar", "Foo", "Foo_Bar "]. The whole-string form is not
             // trimmed.
-            string str = regExcept.Replace(keyword, "");
-            if (str.Length > 0)
+            string word = regExcept.Replace(keyword, "");
+            if (word.Length > 0)
             {
                 bool is_ngItem = false;
                 foreach (string ngStr in ng_item_words)
                 {
                     // The match ignores letter case, so "SEX" is also rejected.
-                    string lowerStr = str.ToLower();
+                    string lowerStr = word.ToLower();
                     int index = lowerStr.IndexOf(ngStr);
                     if (index != -1)
                     {
@@ -429,15 +429,15 @@ namespace DalvoDex.share.advertise
                 {
                     // Duplicates are skipped, so a word keeps the position it got the first time
                     // it was seen.
-                    if (!keywordList.Contains(str))
+                    if (!keywordList.Contains(word))
                     {
                         if (keywordList.Count == 0)
                         {
-                            keywordList.Add(str);
+                            keywordList.Add(word);
                         }
                         else
                         {
-                            keywordList.Insert(0, str);
+                            keywordList.Insert(0, word);
                         }
                     }
                 }
@@ -445,22 +445,22 @@ namespace DalvoDex.share.advertise
 
             // Splitting uses the original keyword, not the stripped one, so digits are removed
             // from each piece separately.
-            string[] names = regSplitter.Split(keyword);
-            foreach (string str2 in names)
+            string[] pieces = regSplitter.Split(keyword);
+            foreach (string piece in pieces)
             {
-                if (str2 != null && str2.Trim().Length > 0)
+                if (piece != null && piece.Trim().Length > 0)
                 {
-                    str = str2.Trim();
-                    str = regExcept.Replace(str, "");
+                    word = piece.Trim();
+                    word = regExcept.Replace(word, "");
 
-                    if (str.Length > 0)
+                    if (word.Length > 0)
                     {
-                        if (!keywordList.Contains(str))
+                        if (!keywordList.Contains(word))
                         {
                             bool is_ngItem = false;
                             foreach (string ngStr in ng_item_words)
                             {
-                                string lowerStr = str.ToLower();
+                                string lowerStr = word.ToLower();
                                 int index = lowerStr.IndexOf(ngStr);
                                 if (index != -1)
                                 {
@@ -472,11 +472,11 @@ namespace DalvoDex.share.advertise
                             {
                                 if (keywordList.Count == 0)
                                 {
-                                    keywordList.Add(str);
+                                    keywordList.Add(word);
                                 }
                                 else
                                 {
-                                    keywordList.Insert(0, str);
+                                    keywordList.Insert(0, word);
                                 }
                             }
                         }
@@ -534,8 +534,8 @@ namespace DalvoDex.share.advertise
             {
                 for (int i = 0; i < searchWordsList.Count; ++i)
                 {
-                    string str = searchWordsList[i];
-                    string lowerStr = str.ToLower();
+                    string searchWord = searchWordsList[i];
+                    string lowerStr = searchWord.ToLower();
                     // The search word is lowered but the overlay keyword is not, so only keywords
                     // already in lower case can match letters that differ in case.
                     int index = lowerStr.IndexOf(keyword);
@@ -548,31 +548,31 @@ namespace DalvoDex.share.advertise
                             outputKeywordList.Add(keyword);
                             amazonKeywordList.Add(keyword);
                         }
-                        string str1 = str.Substring(0, index);
-                        string str2 = str.Substring(index + keyword.Length);
-                        if (str1.Length > 1)
+                        string before = searchWord.Substring(0, index);
+                        string after = searchWord.Substring(index + keyword.Length);
+                        if (before.Length > 1)
                         {
-                            searchWordsList[i] = str1;
+                            searchWordsList[i] = before;
                         }
                         else
                         {
                             // 残りが1文字以下でも元のワードは検索しない
                             searchWordsList[i] = "";
                         }
-                        if (str2.Length > 1)
+                        if (after.Length > 1)
                         {
                             if (i == searchWordsList.Count - 1)
                             {
-                                searchWordsList.Add(str2);
+                                searchWordsList.Add(after);
                             }
                             else
                             {
-                                searchWordsList.Insert(i + 1, str2);
+                                searchWordsList.Insert(i + 1, after);
                             }
                         }
                         // Steps back so the shortened word at position i is checked again against
                         // the same keyword.
-                        if (str1.Length > 1)
+                        if (before.Length > 1)
                         {
                             --i;
                         }
@@ -607,15 +607,15 @@ namespace DalvoDex.share.advertise
                 {
                     Random random = new Random();
                     int index = random.Next(randomKeywordList.Count);
-                    string str = randomKeywordList[index];
+                    string randomKeyword = randomKeywordList[index];
 
                     // A drawn keyword that was already used stays in the pool, and nothing is
                     // searched on this call.
-                    if (!amazonKeywordList.Contains(str))
+                    if (!amazonKeywordList.Contains(randomKeyword))
                     {
                         randomKeywordList.RemoveAt(index);
-                        outputKeywordList.Add(str);
-                        amazonKeywordList.Add(str);
+                        outputKeywordList.Add(randomKeyword);
+                        amazonKeywordList.Add(randomKeyword);
                     }
                 }
             }
@@ -709,23 +709,23 @@ namespace DalvoDex.share.advertise
         /// </summary>
         public TCScheduleInfo select()
         {
-            bool is_all = false;
+            bool has_unshown = false;
             if (scheduleList.Count == 0) return null;
 
             for (int i = 0; i < scheduleList.Count; ++i)
             {
                 if (countList[i] == 0)
                 {
-                    is_all = true;
+                    has_unshown = true;
                     break;
                 }
             }
 
             Random random = new Random();
             int index = random.Next(scheduleList.Count);
-            if (is_all)
+            if (has_unshown)
             {
-                // Terminates because is_all guarantees at least one index with a zero count.
+                // Terminates because has_unshown guarantees at least one index with a zero count.
                 while (countList[index] != 0)
                 {
                     index = random.Next(scheduleList.Count);
@@ -843,18 +843,18 @@ namespace DalvoDex.share.advertise
         {
             // Clears the text and pumps messages first, so the old advert disappears before a new
             // one is chosen.
-            TCScheduleInfo obj = null;
+            TCScheduleInfo selected = null;
             adTimer.Enabled = false;
             linkAdsense.Text = "";
             currentScheduleInfo = null;
             Application.DoEvents();
             if (adsenseWorker != null)
             {
-                obj = adsenseWorker.select();
+                selected = adsenseWorker.select();
             }
-            if (obj != null)
+            if (selected != null)
             {
-                currentScheduleInfo = obj;
+                currentScheduleInfo = selected;
                 linkAdsense.Text = currentScheduleInfo.content;
                 // A shown advert stays for one minute. When nothing is available, it tries again
                 // after 10 seconds.

@@ -230,8 +230,7 @@ namespace Quarivex.lib.amazon
                 // If no Title exists, Item(0) is null and the dereference throws, so the method
                 // returns null.
                 XmlNode titleNode = document.GetElementsByTagName(XML_ELEMENT_TITLE , NAMESPACE).Item(0);
-                String theTitle = titleNode.InnerText;
-                title = theTitle;
+                title = titleNode.InnerText;
             }
             catch (Exception ex)
             {
